@@ -1,0 +1,17 @@
+using Newtonsoft.Json;
+
+namespace org.quanenix.objects {
+    public class storage : base_object {
+        public static string TABLE_NAME = "storages";
+
+        [JsonProperty(PropertyName = "c")]
+        public string code;
+        [JsonProperty(PropertyName = "n")]
+        public string name;
+
+        public override string getTableName() {
+            return TABLE_NAME;
+        }
+
+    }
+}

@@ -1,0 +1,8 @@
+namespace Server
+{
+    public struct РезультатВыполнения
+    {
+        public string РезультатСтрока;
+        public bool РезультатЛогика;
+    }
+}

@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Server
+{
+    class Слушатель
+    {
+
+        public static СерверныеСообщения серверныеСообщения = new СерверныеСообщения();
+        public static System.Collections.Hashtable списокКоманд = new System.Collections.Hashtable(); 
+
+        private System.Threading.Thread mt;
+        public int Порт = 55000;
+
+        private System.Threading.Thread Читатель;
+        private System.Threading.Thread Читатель2;
+        private System.Net.Sockets.TcpListener tcpl;
+
+
+        public void Слушать3()
+        {
+            int minw, minio;
+            System.Threading.ThreadPool.GetMinThreads(out minw, out minio);
+
+            if (minio > 1)
+                minio--;
+
+            int maxWorkerThreads = 50000;
+            int workerThreads = 500;
+            System.Threading.ThreadPool.SetMaxThreads(maxWorkerThreads, maxWorkerThreads);
+
+            System.Threading.ThreadPool.SetMinThreads(workerThreads, minio);
+
+
+            try
+            {
+                this.Порт = Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Quanenix\GARVORO", "Port", 55000));
+            }
+            catch
+            {
+            }
+
+            tcpl = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, this.Порт);
+            tcpl.Start();
+            while (true)
+            {
+                if (tcpl.Pending())
+                {
+                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ClientThread), tcpl);
+                }
+                else
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+            }
+        }
+
+        private static void ClientThread(Object StateInfo)
+        {
+            var tcpl = (System.Net.Sockets.TcpListener)StateInfo;
+            using (var mClient = tcpl.AcceptSocket())
+            {
+                try
+                {
+                    СерверV2 mh = new СерверV2(mClient);
+                    mh.Старт();
+                }
+                catch
+                {
+                }
+                finally
+                {
+                    try
+                    {
+                        mClient.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+        }
+
+        public void Старт()
+        {
+            Настройки.ОбновитьНастройки();
+            this.Порт = Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Quanenix\GARVORO", "Port", 55000));
+
+            Устройство.ОбновитьСписокУстройств();
+            mt = new System.Threading.Thread(Слушать3);
+            mt.Start();
+
+            Читатель = new System.Threading.Thread(Читать);
+            Читатель.Priority = System.Threading.ThreadPriority.Lowest;
+            Читатель.Start();
+
+            Читатель2 = new System.Threading.Thread(Читать2);
+            Читатель2.Priority = System.Threading.ThreadPriority.Lowest;
+            Читатель2.Start();
+        }
+
+        internal void Стоп()
+        {
+            tcpl.Stop();
+            mt.Abort();
+            Читатель.Abort();
+        }
+
+        public static void ОстановитьИзакрытьПредыдущуюКоманду(string p)
+        {
+            Object a = (Object)Слушатель.списокКоманд[p];
+            if (a == null)
+            {
+                return;
+            }
+            Слушатель.списокКоманд.Remove(p);
+            СерверV2 aa = (СерверV2)a;
+            aa.Остановить();
+        }
+
+        private int счетчик = 0;
+        public void Читать()
+        {
+            while (true)
+            {
+                if (Настройки.ТипСинхронизации == 3)
+                {
+                    if (Настройки.ЦентральныйСерверВРаспределеннойСистеме)
+                    {
+                        Loader передатьИзменения = new Loader();
+                        передатьИзменения.ПолучитьДанные = true;
+                        передатьИзменения.ПередатьДанные = true;
+                        передатьИзменения.Start();
+                    }
+                }
+                System.Threading.Thread.Sleep(15 * 60 * 1000);
+            }
+        }
+
+        public void Читать2()
+        {
+            while (true)
+            {
+                if (Настройки.ТипСинхронизации == 3)
+                {
+                    Cloud.Exchange передатьИзменения = new Cloud.Exchange();
+                    
+                    var ПроверятьЗагруженность = true;
+                    var ЗагрузитьТолькоКомандыСервера = false;
+                    if (счетчик == 0)
+                        ЗагрузитьТолькоКомандыСервера = true;
+
+                    передатьИзменения.Start(ЗагрузитьТолькоКомандыСервера, ПроверятьЗагруженность);
+                }
+
+                System.Threading.Thread.Sleep(5 * 60 * 1000);
+
+                счетчик++;
+                if (счетчик > 5)
+                    счетчик = 0;
+            }
+        }
+    }
+}

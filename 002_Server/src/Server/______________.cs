@@ -1,0 +1,8 @@
+using System.Net.Sockets;
+
+namespace Server
+{
+	internal class РаботаСДанными
+	{
+	}
+}

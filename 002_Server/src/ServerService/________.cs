@@ -1,0 +1,258 @@
+using System;
+using System.Net.Sockets;
+namespace ServerService
+{
+    class Приемник
+    {
+        public static Object Блокировка = new Object();
+        NetworkStream ns;
+        Socket s1;
+        public Приемник(NetworkStream ns, Socket _s1)
+        {
+            this.ns = ns;
+            this.s1 = _s1;
+        }
+        public Int32 ПолучитьЦелоеЧисло()
+        {
+            String Строка = ПолучитьСтроку();
+            Int32 st = 0;
+            try
+            {
+                st = Int32.Parse(Строка);
+            }
+            catch
+            {
+
+            }
+            return st;
+        }
+        public String ПолучитьСтроку()
+        {
+            String Строка = "";
+            Int32 ПрочитаноРезультат;
+            int ЕдиничныйРазмер = 1;
+            Byte[] data = new Byte[ЕдиничныйРазмер];
+            Boolean Цикл = true;
+            {
+                try
+                {
+                    while (Цикл && s1.Connected)
+                    {
+                        ПрочитаноРезультат = ns.Read(data, 0, data.Length);
+                        for (Int32 i = 0; i < ПрочитаноРезультат; i++)
+                        {
+                            Строка = Строка + Convert.ToString((char)data[i]);
+                        }
+                        if (Строка.IndexOf(Environment.NewLine) >= 0)
+                        {
+                            Строка = Строка.Replace(Environment.NewLine, "");
+                            Цикл = false;
+                        }
+                    }
+                }
+                catch
+                {
+                }
+            }
+            return Строка;
+        }
+        internal bool ПолучитьФайл(String КаталогФайла, String ИмяФайла, Int32 РазмерФайла)
+        {
+            Boolean Результат = false;
+            String ПолноеИмяВременногоФайла = КаталогФайла + "_" + ИмяФайла;
+            String ПолноеИмяИтогового = КаталогФайла + ИмяФайла;
+            try
+            {
+                if (System.IO.File.Exists(ПолноеИмяВременногоФайла))
+                {
+                    System.IO.File.Delete(ПолноеИмяВременногоФайла);
+                }
+            }
+            catch
+            {
+
+            }
+            System.IO.FileStream step2 = null;
+            try
+            {
+                step2 = new System.IO.FileStream(ПолноеИмяВременногоФайла, System.IO.FileMode.Create);
+                Int32 ЕдиничныйРазмер = 1024;
+                Byte[] data = new Byte[ЕдиничныйРазмер];
+                Boolean ёё = true;
+                Int32 СуммаПринятыхБайт = 0;
+                while (ёё && s1.Connected)
+                {
+                    Int32 ПолученоБайт = ns.Read(data, 0, data.Length);
+                    step2.Write(data, 0, ПолученоБайт);
+                    СуммаПринятыхБайт = СуммаПринятыхБайт + ПолученоБайт;
+                    if (СуммаПринятыхБайт >= РазмерФайла)
+                    {
+                        ёё = false;
+                    }
+                }
+                Результат = true;
+
+            }
+            finally
+            {
+                try
+                {
+                    step2.Flush();
+                    step2.Close();
+                }
+                catch
+                {
+                    Результат = false;
+                }
+            }
+            if (Результат)
+            {
+                System.IO.File.Move(ПолноеИмяВременногоФайла, ПолноеИмяИтогового);
+            }
+            return Результат;
+        }
+        internal bool ПолучитьМассивБайт(Byte[] Данные)
+        {
+            Boolean Результат = false;
+            Int32 РазмерДанных = Данные.Length;
+            Int32 ЕдиничныйРазмер = 1024;
+            Byte[] data = new Byte[ЕдиничныйРазмер];
+            Boolean ёё = true;
+            Int32 СуммаПринятыхБайт = 0;
+            int пустых_получено = 0;
+            while (ёё && s1.Connected)
+            {
+                int Разница = РазмерДанных - СуммаПринятыхБайт;
+                if (Разница == 0) {
+                    break;
+                }
+                if (ЕдиничныйРазмер > Разница)
+                {
+                    ЕдиничныйРазмер = Разница;
+                    data = new byte[ЕдиничныйРазмер];
+                }
+                try
+                {
+                    Int32 ПолученоБайт = ns.Read(data, 0, ЕдиничныйРазмер);
+                    for (int i = 0; i < ПолученоБайт; i++)
+                    {
+                        Данные[СуммаПринятыхБайт] = data[i];
+                        СуммаПринятыхБайт++;
+                    }
+                    if (ПолученоБайт == 0)
+                    {
+                        пустых_получено++;
+                    }
+                    else
+                    {
+                        пустых_получено = 0;
+                    }
+                    if (пустых_получено > 100)
+                    {
+                        Server.LOG.NEW(1, "Получение пакета", "", "Server", "", true, false, "Превышено максимальное количество пустых приемов", "");
+                        try
+                        {
+                            s1.Close();
+                        }
+                        catch
+                        {
+                        }
+                        break;
+                    }
+                    if (СуммаПринятыхБайт >= РазмерДанных)
+                    {
+                        ёё = false;
+                        Результат = true;
+                    }
+                }
+                catch
+                {
+                }
+            }
+            return Результат;
+        }
+        internal Server.Пакет ПолучитьПакет()
+        {
+            Server.Пакет Результат = new Server.Пакет();
+
+            // вычисляем количество байт обслуживающей инфы...
+            Int32 size = 160;
+
+            Byte[] РезультатБайты = new Byte[size];
+            if (ПолучитьМассивБайт(РезультатБайты))
+            {
+
+                // делаем массив байт т.е. получаем флаги(байты) информации о пакете
+                String st = "";
+                int рег = 0;
+                for (int i = 0; i < 32; i++)
+                {
+                    if (РезультатБайты[рег] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
+                    рег++;
+                }
+                Результат.ID = st.Trim();
+                st = "";
+                for (int i = 0; i < 47; i++)
+                {
+                    if (РезультатБайты[рег] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
+                    рег++;
+                }
+                Результат.Session = st.Trim();
+                st = "";
+                for (int i = 0; i < 1; i++)
+                {
+                    if (РезультатБайты[рег] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
+                    рег++;
+                }
+                Результат.Упаковано = st.Contains("1");
+                st = "";
+                for (int i = 0; i < 48; i++)
+                {
+                    if (РезультатБайты[рег] > 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
+                    рег++;
+                }
+                Результат.IDКоманды = st.Trim();
+
+                // Получаем размер данных
+                st = "";
+                for (int i = 0; i < 32; i++)
+                {
+                    if (РезультатБайты[рег] > 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
+                    рег++;
+                }
+                int ПолучаемоеЧисло = 0;
+                try
+                {
+                    ПолучаемоеЧисло = Convert.ToInt32(st);
+                }
+                catch { }
+                if (ПолучаемоеЧисло > 0)
+                {
+                    Результат.data = new Byte[ПолучаемоеЧисло];
+                    ПолучитьМассивБайт(Результат.data);
+                }
+                Результат.ДанныеЗагружены = true;
+                if (Результат.Упаковано)
+                {
+                    Результат.Распаковать();
+                }
+            }
+            if (
+                (Результат.ID != null) &&
+                Результат.ID.Equals("PAUSE")
+                )
+            {
+                return ПолучитьПакет();
+            }
+            else
+            {
+                return Результат;
+            }
+        }
+    }
+}

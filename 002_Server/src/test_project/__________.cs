@@ -1,0 +1,158 @@
+using System.Net.Sockets;
+using Server;
+
+namespace Server
+{
+    class Передатчик
+    {
+        NetworkStream ns;
+        System.Net.Sockets.Socket s1;
+        public Передатчик(NetworkStream ns, System.Net.Sockets.Socket _s1)
+        {
+            this.ns = ns;
+            this.s1 = _s1;
+        }
+
+        public bool ПередатьЦелоеЧисло(int i)
+        {
+            string s = i.ToString();
+            bool r = ПередатьСтроку(s);
+            return r;
+        }
+
+        public bool ПередатьСтроку(string _А1)
+        {
+            if (_А1.IndexOf(System.Environment.NewLine) < 0)
+                _А1 = _А1 + System.Environment.NewLine;
+
+            bool r = false;
+            char[] c = _А1.ToCharArray();
+            byte[] d = new byte[c.Length];
+            for (int g = 0; g < c.Length; g++)
+            {
+                d[g] = (byte)c[g];
+            }
+
+            try
+            {
+                this.ns.Write(d, 0, d.Length);
+                this.ns.Flush();
+                r = true;
+            }
+            catch
+            {
+                r = false;
+            }
+
+
+
+            return r;
+        }
+
+        internal bool ПередатьФайл(string ИмяФайла)
+        {
+            bool r = false;
+            System.IO.FileInfo file = new System.IO.FileInfo(ИмяФайла);
+            long ВсегоБайт = file.Length;
+
+            this.ПередатьСтроку(ВсегоБайт.ToString());
+
+
+            int РазмерПакета = 1024;
+
+            System.IO.FileStream fs = new System.IO.FileStream(ИмяФайла, System.IO.FileMode.Open);
+
+            byte[] d = new byte[РазмерПакета];
+
+            long ПереданоБайт = 0;
+            while (ПереданоБайт < ВсегоБайт && this.s1.Connected)
+            {
+                int прочитано = fs.Read(d, 0, РазмерПакета);
+
+                if (прочитано > -1)
+                {
+                    ПереданоБайт = ПереданоБайт + прочитано;
+                    this.ns.Write(d, 0, прочитано);
+                }
+            }
+
+            fs.Close();
+            this.ns.Flush();
+
+
+
+            if (ВсегоБайт <= ПереданоБайт)
+            {
+                r = true;
+            }
+
+            return r;
+        }
+
+        internal bool ПередатьМассивБайт(byte[] Массив)
+        {
+            bool r = false;
+            long ВсегоБайт = Массив.Length;
+            int РазмерБлока = 1024;
+            long ПереданоБайт = 0;
+            long ОсталосьКПередаче = 0;
+            int ПлохихПопыток=1000;
+            int ПлохихПопытокСчетчик = 0;
+            while (ПереданоБайт < ВсегоБайт)
+            {
+                if (!s1.Connected) {
+
+                    LOG.NEW(1, "Отправка пакета", "", "Server", "", true, false, "Разрыв подключения", "");
+                    break;                
+                }
+
+                ОсталосьКПередаче = ВсегоБайт - ПереданоБайт;
+
+                if ( ОсталосьКПередаче < РазмерБлока)
+                {
+                    РазмерБлока = (int) ОсталосьКПередаче;
+                }
+
+                byte[] tmpArray = new byte[РазмерБлока];
+ 
+                for (int i = 0; i < РазмерБлока; i++)
+                {
+                    tmpArray[i] = Массив[i + ПереданоБайт];
+                }
+
+                if (РазмерБлока > 0)
+                {
+                    this.ns.Write(tmpArray, 0, РазмерБлока);
+                    ПереданоБайт = ПереданоБайт + РазмерБлока;
+                }
+                else
+                {
+                    ПлохихПопытокСчетчик++;
+                }
+
+                if (ПлохихПопытокСчетчик > ПлохихПопыток)
+                {
+                    LOG.NEW(1, "Отправка пакета", "", "Server", "", true, false, "Превышено максимальное количество пустых передач", "");
+                    s1.Close();
+                    break;
+                }
+            }
+
+
+
+
+            this.ns.Flush();
+            r = true;
+
+            return r;
+        }
+
+        public bool ПередатьПакет(Пакет пакет)
+        {
+            bool r=false;
+            byte[] d = пакет.GetBytes();
+            r = this.ПередатьМассивБайт(d);            
+            return r;
+        }
+    }
+}
