@@ -105,6 +105,7 @@ namespace Server
             tcpl.Stop();
             mt.Abort();
             Читатель.Abort();
+            Читатель2.Abort();
         }
 
         public static void ОстановитьИзакрытьПредыдущуюКоманду(string p)

@@ -38,8 +38,8 @@ namespace Server
 				СтрокаПодключения = (string)Microsoft.Win32.Registry.GetValue(RegMainPath, "ConnectionString", "Persist Security Info=False;Integrated Security=true;Initial Catalog=GARVORO;Server=localhost");
 				ЦентральныйСерверВРаспределеннойСистеме = Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(RegMainPath, "CentralServer", false));
 				if ((ТипСинхронизации == 2)) {
-					Общий.ВебСервис1С.Url = WebService1CURL;
-					Общий.ВебСервис1С.Credentials = new NetworkCredential(WebService1CLogin, WebService1CPassword);
+					Общий.AAE.Url = WebService1CURL;
+					Общий.AAE.Credentials = new NetworkCredential(WebService1CLogin, WebService1CPassword);
 				}
 			 }
 		}

@@ -755,6 +755,22 @@ namespace Server
 
         }
         
+        /// <summary>
+        /// Обработать текст файла как файл таблицы, указанной в его заголовке (#таблица)
+        /// </summary>
+        void ОбработатьСодержимоеФайла(String Содержимое)
+        {
+            foreach (String Строка in Содержимое.Split(new String[] { "\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (Строка.Trim().StartsWith("#"))
+                {
+                    Byte[] Данные = System.Text.Encoding.GetEncoding("windows-1251").GetBytes(Содержимое);
+                    Server.Данные.ОбработкаФайла.ОбработатьТекстовыйФайл(DistributorID, Строка.Trim().Substring(1) + ".txt", Данные, СтрокаПодключения);
+                    return;
+                }
+            }
+        }
+
         Boolean ПодтвердитьЗагрузку(String Таблица)
         {
             Boolean Возврат = false;

@@ -326,12 +326,12 @@ for xml path('')) ";
 
         static internal List<Object> getList(string ws_id, string НаименованиеТаблицы)
         {
-            Server.Организатор_обмена_данным.Настройки.ОбновитьНастройки();
+            Server.Настройки.ОбновитьНастройки();
 
             //Объявляем коллекцию и производим добавление строк в неё
             List<Object> itemList = new List<Object>();
 
-            using (SqlConnection common_db = new SqlConnection(Server.Организатор_обмена_данным.Настройки.СтрокаПодключения))
+            using (SqlConnection common_db = new SqlConnection(Server.Настройки.СтрокаПодключения))
             {
                 common_db.Open();
 

@@ -300,7 +300,7 @@ namespace Server.Данные {
         {
             bool _ret = false;
             Server.XML.XMLOrder[] _xml = new Server.XML.XMLOrder[orders.Count];
-            Данные.Документ _data_save = new Данные.Документ();
+            Server.Документ _data_save = new Server.Документ();
             for (int _X = 0; _X < orders.Count; _X++)
             {
                 org.quanenix.objects.order _order = orders[_X];

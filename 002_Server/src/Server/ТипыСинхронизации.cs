@@ -1,0 +1,12 @@
+namespace Server
+{
+    /// <summary>
+    /// Типы синхронизации (значение TypeSync в реестре)
+    /// </summary>
+    internal static class ТипыСинхронизации
+    {
+        public const int Папки = 1;
+        public const int AAE = 2;
+        public const int MSSQL = 3;
+    }
+}
