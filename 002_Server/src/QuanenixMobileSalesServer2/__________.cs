@@ -243,7 +243,7 @@ namespace Server
             {
                 if (Настройки.ТипСинхронизации == 1)
                 {
-                    var ПутьКФайлу = Настройки.КаталогДанных.Trim() + @"\devices.txt";
+                    var ПутьКФайлу = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "devices.txt");
                     if (!System.IO.File.Exists(ПутьКФайлу))
                     {
                         return;
@@ -350,7 +350,7 @@ namespace Server
             //Добавление новых устройств.
             if (Настройки.ТипСинхронизации == 1)
             {
-                var ФайлУстройств = Настройки.КаталогДанных.Trim() + @"\devices.txt";
+                var ФайлУстройств = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "devices.txt");
                 var Создаем = false;
                 if (!System.IO.File.Exists(ФайлУстройств))
                 {

@@ -416,7 +416,7 @@ namespace Server
                     РезультатПодтверждения.РезультатСтрока = "";
                     string path = "";
                     path += FileName;
-                    path = Настройки.КаталогДанных.Trim() + "\\" + ТипУстройства.Serial + "\\" + path;
+                    path = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial, path);
 
                     if (Настройки.УдалятьФайлыПослеУспешнойСинхронизации)
                     {
@@ -508,7 +508,7 @@ namespace Server
 
                 if (Настройки.ТипСинхронизации == ТипыСинхронизации.Папки)
                 {
-                    string Base_dir = Настройки.КаталогДанных.Trim() + "\\" + ТипУстройства.Serial;
+                    string Base_dir = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial);
                     if (FileName.ToLower().Trim() == "getfiles")
                     {
                         string files = "";
@@ -525,9 +525,9 @@ namespace Server
                     }
                     else
                     {
-                        string shared_path = Настройки.КаталогДанных.Trim() + "\\" + "ALL" + "\\" + FileName + ".txt";
+                        string shared_path = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "ALL", FileName + ".txt");
 
-                        FileName = Base_dir + "\\" + FileName;
+                        FileName = System.IO.Path.Combine(Base_dir, FileName);
                         if (!System.IO.File.Exists(FileName))
                         {
                             FileName = FileName + ".txt";

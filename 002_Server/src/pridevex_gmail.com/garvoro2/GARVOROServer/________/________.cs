@@ -51,13 +51,13 @@ namespace Server
                 case 1:
                     if (ЭтоGPS)
                     {
-                        string фн = Настройки.КаталогGPS + "\\" + Идентификатор + ".xml";
+                        string фн = Path.Combine(Настройки.КаталогGPS, Идентификатор + ".xml");
                         if (ВнутриКаталога(Настройки.КаталогGPS, фн))
                             Результат = Общий.SaveFile(data, фн, false);
                     }
                     else
                     {
-                        string фн = Настройки.КаталогЗаказов + "\\" + Идентификатор + ".xml";
+                        string фн = Path.Combine(Настройки.КаталогЗаказов, Идентификатор + ".xml");
                         if (ВнутриКаталога(Настройки.КаталогЗаказов, фн))
                             Результат = Общий.SaveFile(data, фн, false);
                     }
@@ -111,7 +111,7 @@ namespace Server
         {
             try
             {
-                string база = Path.GetFullPath(каталог + "\\");
+                string база = Path.GetFullPath(каталог + Path.DirectorySeparatorChar);
                 string полный = Path.GetFullPath(фн);
                 return полный.Length > база.Length && полный.StartsWith(база, StringComparison.OrdinalIgnoreCase);
             }
