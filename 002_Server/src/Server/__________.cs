@@ -8,7 +8,7 @@ namespace Server
 {
 internal class Соединение
 {
-		public static string КонецСтроки="\x000d"+"\x000a";
+		public static string КонецСтроки=Environment.NewLine;
 		public Пакет ОтветныйПакет;
 		public Пакет ПакетЗапроса;
 		public string АдресСервера = "sync-server.example";

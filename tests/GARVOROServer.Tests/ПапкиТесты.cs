@@ -1,0 +1,133 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace Server.Тесты
+{
+    /// <summary>
+    /// Задания устройства в режиме папок (TypeSync 1)
+    /// </summary>
+    public class ПапкиТесты
+    {
+        [Fact]
+        public void LOGIN_ДаетСессиюУстройствуИзСпискаИОтказываетНеизвестному()
+        {
+            using (Сервер сервер = new Сервер("soft;L1;Login;Password;Company;Code"))
+            {
+                Пакет Ответ = сервер.Запрос("LOGIN", "", "soft" + Environment.NewLine + "L1");
+                Assert.Equal("SESSION_ID", Ответ.ID);
+                Assert.NotEqual("", Ответ.Session);
+                Assert.StartsWith("1", Ответ.ПолучитьДанныеВВидеСтрокиW());
+
+                Ответ = сервер.Запрос("LOGIN", "", "soft" + Environment.NewLine + "UNKNOWN");
+                Assert.Equal("ERROR", Ответ.ID);
+                Assert.StartsWith("0", Ответ.ПолучитьДанныеВВидеСтрокиW());
+
+                Assert.Contains(";L1;soft;LOGIN;False;True;", сервер.Журнал());
+                Assert.Contains(";UNKNOWN;;LOGIN;True;False;", сервер.Журнал());
+            }
+        }
+
+        [Fact]
+        public void LOGIN_ВДемоРежимеДобавляетНеизвестноеУстройство()
+        {
+            using (Сервер сервер = new Сервер(1, false, true, ""))
+            {
+                Assert.NotEqual("", сервер.Вход("soft", "NEW1"));
+                Assert.Contains("soft;NEW1;", File.ReadAllText(сервер.Путь("data", "devices.txt")));
+            }
+        }
+
+        [Fact]
+        public void DOWNLOAD_ОтдаетФайлУстройстваИначеОбщийИначеОшибку403()
+        {
+            using (Сервер сервер = new Сервер("soft;D1;Login;Password;Company;Code"))
+            {
+                сервер.Записать("#clients\n", "data", "D1", "clients.txt");
+                сервер.Записать("#goods\n", "data", "ALL", "goods.txt");
+                string Сессия = сервер.Вход("soft", "D1");
+
+                Пакет Ответ = сервер.Запрос("DOWNLOAD", Сессия, "getfiles");
+                Assert.Equal("OK", Ответ.ID);
+                Assert.Equal("clients.txt" + Environment.NewLine, Ответ.ПолучитьДанныеВВидеСтрокиW());
+
+                Assert.Equal("#clients\n", сервер.Запрос("DOWNLOAD", Сессия, "clients").ПолучитьДанныеВВидеСтрокиW());
+                Assert.Equal("#goods\n", сервер.Запрос("DOWNLOAD", Сессия, "goods").ПолучитьДанныеВВидеСтрокиW());
+
+                Ответ = сервер.Запрос("DOWNLOAD", Сессия, "prices");
+                Assert.Equal("ERROR", Ответ.ID);
+                Assert.StartsWith("403", Ответ.ПолучитьДанныеВВидеСтрокиW());
+            }
+        }
+
+        [Fact]
+        public void DOWNLOAD_СжимаетБольшойФайлПоЗапросу()
+        {
+            using (Сервер сервер = new Сервер("soft;Z1;Login;Password;Company;Code"))
+            {
+                string Текст = "#goods\n" + new string('x', 1000) + "\n";
+                сервер.Записать(Текст, "data", "Z1", "goods.txt");
+                string Сессия = сервер.Вход("soft", "Z1");
+
+                Пакет Ответ = сервер.Запрос("DOWNLOAD", Сессия, "goods" + Environment.NewLine + "0" + Environment.NewLine + "1");
+
+                Assert.Equal("OK", Ответ.ID);
+                Assert.Equal(Текст, Ответ.ПолучитьДанныеВВидеСтрокиW());
+            }
+        }
+
+        [Fact]
+        public void UNLOAD_И_GPS_ЗаписываютДокументВПапку()
+        {
+            using (Сервер сервер = new Сервер("soft;U1;Login;Password;Company;Code"))
+            {
+                string Сессия = сервер.Вход("soft", "U1");
+
+                Assert.Equal("OK", сервер.Запрос("UNLOAD", Сессия, Сервер.Документ("order1", "<Orders/>")).ID);
+                Assert.Equal("OK", сервер.Запрос("GPS", Сессия, Сервер.Документ("track1", "<GPS/>")).ID);
+
+                Assert.Equal("<Orders/>", File.ReadAllText(сервер.Путь("orders", "order1.xml")));
+                Assert.Equal("<GPS/>", File.ReadAllText(сервер.Путь("gps", "track1.xml")));
+            }
+        }
+
+        [Fact]
+        public void UNLOAD_ВнеПапкиЗаказовИлиСНевернойСессиейОтклоняется()
+        {
+            using (Сервер сервер = new Сервер("soft;U2;Login;Password;Company;Code"))
+            {
+                string Сессия = сервер.Вход("soft", "U2");
+
+                Assert.Equal("ERROR", сервер.Запрос("UNLOAD", Сессия, Сервер.Документ("../order2", "<Orders/>")).ID);
+                Assert.False(File.Exists(сервер.Путь("order2.xml")));
+
+                Assert.Equal("SESSION_ERROR", сервер.Запрос("UNLOAD", "bad", Сервер.Документ("order3", "<Orders/>")).ID);
+                Assert.False(File.Exists(сервер.Путь("orders", "order3.xml")));
+            }
+        }
+
+        [Fact]
+        public void DOWNLOAD_CONFIRM_УдаляетФайлТолькоПриDeleteFiles()
+        {
+            using (Сервер сервер = new Сервер(1, true, false, "", "soft;C1;Login;Password;Company;Code"))
+            {
+                сервер.Записать("#clients\n", "data", "C1", "clients.txt");
+                string Сессия = сервер.Вход("soft", "C1");
+
+                Assert.Equal("OK", сервер.Запрос("DOWNLOAD_CONFIRM", Сессия, "clients").ID);
+                Assert.False(File.Exists(сервер.Путь("data", "C1", "clients.txt")));
+            }
+            using (Сервер сервер = new Сервер("soft;C2;Login;Password;Company;Code"))
+            {
+                сервер.Записать("#clients\n", "data", "C2", "clients.txt");
+                string Сессия = сервер.Вход("soft", "C2");
+
+                Пакет Ответ = сервер.Запрос("DOWNLOAD_CONFIRM", Сессия, "clients");
+                Assert.Equal("ERROR", Ответ.ID);
+                Assert.Equal("Disabled", Ответ.ПолучитьДанныеВВидеСтрокиW());
+                Assert.True(File.Exists(сервер.Путь("data", "C2", "clients.txt")));
+            }
+        }
+    }
+}
