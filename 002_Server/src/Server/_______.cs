@@ -9,6 +9,8 @@ namespace Server
         String КаталогДанных = "";
         String IDСервера;
         public Object блокировка = new Object();
+        // файлы, переименованные после ошибки: их появление не новый файл (в Mono File.Move - это ссылка и удаление)
+        System.Collections.Generic.HashSet<String> отложенные = new System.Collections.Generic.HashSet<String>();
         public Монитор(String АдресСервера, int Порт, String КаталогДанных, String IDСервера)
         {
             this.АдресСервера = АдресСервера;
@@ -57,7 +59,7 @@ namespace Server
         {
             lock (блокировка)
             {
-                if (!System.IO.File.Exists(FileName))
+                if (отложенные.Remove(FileName) || !System.IO.File.Exists(FileName))
                 {
                     return;
                 }
@@ -103,6 +105,7 @@ namespace Server
                     {
                         System.IO.File.Delete(FileName + "_");
                     }
+                    отложенные.Add(FileName + "_");
                     System.IO.File.Move(FileName, FileName + "_");
                     LOG.NEW(1, IDСервера, "", "SERVER_EXCHANGE", ИмяФайла, true, false, РезультатЗапроса.РезультатСтрока, "");
                 }
