@@ -9,100 +9,109 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml;
 
 namespace Web1C
 {
-    public class Сервис1С
+    class Сервис1С
     {
         const string Пространство = "http://quanenix.org";
+        const string Конверт = "http://schemas.xmlsoap.org/soap/envelope/";
         readonly string Папка;
-        readonly HttpListener Слушатель = new HttpListener();
 
-        public Сервис1С(string Адрес, string Папка)
+        Сервис1С(string Папка)
         {
             this.Папка = Папка;
-            Слушатель.Prefixes.Add(Адрес);
         }
 
-        public static void Main(string[] args)
+        static void Main(string[] args)
         {
-            Сервис1С сервис = new Сервис1С(args[0], args[1]);
+            Uri адрес = new Uri(args[0]);
+            Сервис1С сервис = new Сервис1С(args[1]);
+            TcpListener слушатель = new TcpListener(IPAddress.Parse(адрес.Host), адрес.Port);
+            слушатель.Start();
             Console.WriteLine("Web1C stub: " + args[0] + " -> " + Path.GetFullPath(args[1]));
-            сервис.Слушать();
-        }
-
-        public void Старт()
-        {
-            Слушатель.Start();
-            new System.Threading.Thread(Слушать) { IsBackground = true }.Start();
-        }
-
-        public void Стоп()
-        {
-            Слушатель.Close();
-        }
-
-        void Слушать()
-        {
-            if (!Слушатель.IsListening)
-                Слушатель.Start();
-            while (Слушатель.IsListening)
+            while (true)
             {
-                HttpListenerContext контекст;
-                try
-                {
-                    контекст = Слушатель.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                Ответить(контекст);
+                TcpClient клиент = слушатель.AcceptTcpClient();
+                new Thread(() => сервис.Ответить(клиент)) { IsBackground = true }.Start();
             }
         }
 
-        void Ответить(HttpListenerContext контекст)
+        /// <summary>
+        /// Один запрос HTTP POST с конвертом SOAP, ответ с закрытием соединения
+        /// </summary>
+        void Ответить(TcpClient клиент)
         {
-            XmlDocument запрос = new XmlDocument();
-            string операция = "";
-            string результат;
-            try
+            using (клиент)
+            using (NetworkStream поток = клиент.GetStream())
             {
-                запрос.Load(контекст.Request.InputStream);
-                XmlElement тело = (XmlElement)запрос.GetElementsByTagName("Body", "http://schemas.xmlsoap.org/soap/envelope/")[0];
-                XmlElement вызов = (XmlElement)тело.FirstChild;
-                операция = вызов.LocalName;
-                Func<string, string> п = имя => вызов[имя, Пространство] == null ? "" : вызов[имя, Пространство].InnerText;
-                результат = Выполнить(операция, п);
-                контекст.Response.ContentType = "text/xml; charset=utf-8";
-            }
-            catch (Exception e)
-            {
-                контекст.Response.StatusCode = 500;
-                результат = e.Message;
-            }
-            StringBuilder ответ = new StringBuilder();
-            using (XmlWriter w = XmlWriter.Create(ответ, new XmlWriterSettings { OmitXmlDeclaration = true }))
-            {
-                w.WriteStartElement("soap", "Envelope", "http://schemas.xmlsoap.org/soap/envelope/");
-                w.WriteStartElement("soap", "Body", "http://schemas.xmlsoap.org/soap/envelope/");
-                if (контекст.Response.StatusCode == 500)
+                int длина = 0;
+                string строка;
+                while ((строка = ПрочитатьСтроку(поток)) != "")
                 {
-                    w.WriteStartElement("soap", "Fault", "http://schemas.xmlsoap.org/soap/envelope/");
-                    w.WriteElementString("faultcode", "soap:Server");
-                    w.WriteElementString("faultstring", результат);
+                    if (строка == null)
+                        return;
+                    if (строка.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        длина = int.Parse(строка.Substring(15).Trim());
+                    if (строка.StartsWith("Expect:", StringComparison.OrdinalIgnoreCase))
+                        Записать(поток, "HTTP/1.1 100 Continue\r\n\r\n");
                 }
-                else
+                byte[] тело = new byte[длина];
+                for (int прочитано = 0; прочитано < длина; )
+                    прочитано += поток.Read(тело, прочитано, длина - прочитано);
+
+                string статус = "200 OK";
+                StringBuilder ответ = new StringBuilder();
+                using (XmlWriter w = XmlWriter.Create(ответ, new XmlWriterSettings { OmitXmlDeclaration = true }))
                 {
-                    w.WriteStartElement(операция + "Response", Пространство);
-                    w.WriteElementString("return", Пространство, результат);
+                    w.WriteStartElement("soap", "Envelope", Конверт);
+                    w.WriteStartElement("soap", "Body", Конверт);
+                    try
+                    {
+                        XmlDocument запрос = new XmlDocument();
+                        запрос.LoadXml(Encoding.UTF8.GetString(тело));
+                        XmlElement вызов = (XmlElement)запрос.GetElementsByTagName("Body", Конверт)[0].FirstChild;
+                        Func<string, string> п = имя => вызов[имя, Пространство] == null ? "" : вызов[имя, Пространство].InnerText;
+                        string результат = Выполнить(вызов.LocalName, п);
+                        w.WriteStartElement(вызов.LocalName + "Response", Пространство);
+                        w.WriteElementString("return", Пространство, результат);
+                    }
+                    catch (Exception e)
+                    {
+                        статус = "500 Internal Server Error";
+                        w.WriteStartElement("soap", "Fault", Конверт);
+                        w.WriteElementString("faultcode", "soap:Server");
+                        w.WriteElementString("faultstring", e.Message);
+                    }
                 }
+                byte[] байты = Encoding.UTF8.GetBytes(ответ.ToString());
+                Записать(поток, "HTTP/1.1 " + статус + "\r\nContent-Type: text/xml; charset=utf-8\r\nContent-Length: " + байты.Length + "\r\nConnection: close\r\n\r\n");
+                поток.Write(байты, 0, байты.Length);
             }
-            byte[] байты = Encoding.UTF8.GetBytes(ответ.ToString());
-            контекст.Response.OutputStream.Write(байты, 0, байты.Length);
-            контекст.Response.Close();
+        }
+
+        static string ПрочитатьСтроку(NetworkStream поток)
+        {
+            StringBuilder строка = new StringBuilder();
+            int b;
+            while ((b = поток.ReadByte()) != '\n')
+            {
+                if (b < 0)
+                    return null;
+                if (b != '\r')
+                    строка.Append((char)b);
+            }
+            return строка.ToString();
+        }
+
+        static void Записать(NetworkStream поток, string текст)
+        {
+            byte[] байты = Encoding.ASCII.GetBytes(текст);
+            поток.Write(байты, 0, байты.Length);
         }
 
         string Выполнить(string операция, Func<string, string> п)

@@ -32,7 +32,7 @@ namespace Server.Тесты
         [Fact]
         public void LOGIN_ВДемоРежимеДобавляетНеизвестноеУстройство()
         {
-            using (Сервер сервер = new Сервер(1, false, true, ""))
+            using (Сервер сервер = new Сервер(false, true))
             {
                 Assert.NotEqual("", сервер.Вход("soft", "NEW1"));
                 Assert.Contains("soft;NEW1;", File.ReadAllText(сервер.Путь("data", "devices.txt")));
@@ -110,7 +110,7 @@ namespace Server.Тесты
         [Fact]
         public void DOWNLOAD_CONFIRM_УдаляетФайлТолькоПриDeleteFiles()
         {
-            using (Сервер сервер = new Сервер(1, true, false, "", "soft;C1;Login;Password;Company;Code"))
+            using (Сервер сервер = new Сервер(true, false, "soft;C1;Login;Password;Company;Code"))
             {
                 сервер.Записать("#clients\n", "data", "C1", "clients.txt");
                 string Сессия = сервер.Вход("soft", "C1");

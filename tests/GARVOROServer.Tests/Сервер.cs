@@ -19,14 +19,40 @@ namespace Server.Тесты
         const string Ключ = @"HKEY_LOCAL_MACHINE\Software\Quanenix\GARVORO";
         public readonly string Каталог = Path.Combine(Path.GetTempPath(), "garvoro-" + Guid.NewGuid().ToString("N"));
         public readonly int Порт = СвободныйПорт();
-        readonly Слушатель слушатель = new Слушатель();
+        readonly Слушатель слушатель;
 
         static Сервер()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "garvoro-registry-" + Guid.NewGuid().ToString("N")));
         }
 
-        public Сервер(int ТипСинхронизации, bool УдалятьФайлы, bool Демо, string Web1CURL, params string[] Устройства)
+        public Сервер(bool УдалятьФайлы, bool Демо, params string[] Устройства)
+        {
+            Подготовить(Устройства);
+            Registry.SetValue(Ключ, "Port", Порт);
+            Registry.SetValue(Ключ, "TypeSync", 1);
+            Registry.SetValue(Ключ, "FolderForData", Путь("data"));
+            Registry.SetValue(Ключ, "FolderForOrders", Путь("orders"));
+            Registry.SetValue(Ключ, "FolderForGPS", Путь("gps"));
+            Registry.SetValue(Ключ, "DeleteFiles", УдалятьФайлы.ToString());
+            Registry.SetValue(Ключ, "DEMO", Демо.ToString());
+            слушатель = new Слушатель();
+            слушатель.Старт();
+            Ждать(() => Слушает(Порт));
+        }
+
+        public Сервер(params string[] Устройства) : this(false, false, Устройства)
+        {
+        }
+
+        protected Сервер()
+        {
+        }
+
+        /// <summary>
+        /// Папки данных, заказов и GPS, папка каждого устройства и devices.txt
+        /// </summary>
+        protected void Подготовить(string[] Устройства)
         {
             Directory.CreateDirectory(Путь("data"));
             Directory.CreateDirectory(Путь("orders"));
@@ -34,21 +60,6 @@ namespace Server.Тесты
             foreach (string Устройство in Устройства)
                 Directory.CreateDirectory(Путь("data", Устройство.Split(';')[1]));
             File.WriteAllText(Путь("data", "devices.txt"), "#Soft;Serial;Login;Password;Company;ActivationCode\n" + string.Join("\n", Устройства) + "\n");
-            Registry.SetValue(Ключ, "Port", Порт);
-            Registry.SetValue(Ключ, "TypeSync", ТипСинхронизации);
-            Registry.SetValue(Ключ, "FolderForData", Путь("data"));
-            Registry.SetValue(Ключ, "FolderForOrders", Путь("orders"));
-            Registry.SetValue(Ключ, "FolderForGPS", Путь("gps"));
-            Registry.SetValue(Ключ, "DeleteFiles", УдалятьФайлы.ToString());
-            Registry.SetValue(Ключ, "DEMO", Демо.ToString());
-            Registry.SetValue(Ключ, "Web1CURL", Web1CURL);
-            слушатель.Старт();
-            for (int i = 0; !Слушает(Порт) && i < 100; i++)
-                System.Threading.Thread.Sleep(100);
-        }
-
-        public Сервер(params string[] Устройства) : this(1, false, false, "", Устройства)
-        {
         }
 
         public string Путь(params string[] Части)
@@ -98,6 +109,13 @@ namespace Server.Тесты
             return File.ReadAllText(Путь("data", "log.txt"));
         }
 
+        public static bool Ждать(Func<bool> Условие)
+        {
+            for (int i = 0; i < 100 && !Условие(); i++)
+                System.Threading.Thread.Sleep(100);
+            return Условие();
+        }
+
         public static int СвободныйПорт()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
@@ -123,7 +141,7 @@ namespace Server.Тесты
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             слушатель.Стоп();
             try

@@ -7,37 +7,31 @@ namespace Server.Тесты
     /// <summary>
     /// Служба, запущенная как у пользователя: mono-service с папкой реестра Mono и MONO_IOMAP=all
     /// </summary>
-    class Служба : IDisposable
+    class Служба : Сервер
     {
-        public readonly string Каталог = Path.Combine(Path.GetTempPath(), "garvoro-" + Guid.NewGuid().ToString("N"));
-        public readonly int Порт = Сервер.СвободныйПорт();
         public readonly Process Процесс;
 
-        public Служба(params string[] Устройства)
+        public Служба(int ТипСинхронизации, string Web1CURL, params string[] Устройства)
         {
-            string Реестр = Path.Combine(Каталог, "registry", "LocalMachine", "software", "quanenix", "garvoro");
+            Подготовить(Устройства);
+            string Реестр = Путь("registry", "LocalMachine", "software", "quanenix", "garvoro");
             Directory.CreateDirectory(Реестр);
             File.WriteAllText(Path.Combine(Реестр, "values.xml"),
-                "<values><value name=\"Port\" type=\"int\">" + Порт + "</value><value name=\"TypeSync\" type=\"int\">1</value>" +
-                "<value name=\"FolderForData\" type=\"string\">data</value></values>");
-            Directory.CreateDirectory(Путь("data"));
-            foreach (string Устройство in Устройства)
-                Directory.CreateDirectory(Путь("data", Устройство.Split(';')[1]));
-            File.WriteAllText(Путь("data", "devices.txt"), "#Soft;Serial;Login;Password;Company;ActivationCode\n" + string.Join("\n", Устройства) + "\n");
+                "<values><value name=\"Port\" type=\"int\">" + Порт + "</value><value name=\"TypeSync\" type=\"int\">" + ТипСинхронизации + "</value>" +
+                "<value name=\"FolderForData\" type=\"string\">data</value><value name=\"FolderForOrders\" type=\"string\">orders</value>" +
+                "<value name=\"Web1CURL\" type=\"string\">" + Web1CURL + "</value></values>");
 
             ProcessStartInfo Запуск = new ProcessStartInfo("mono-service",
-                "--no-daemon -d:" + Каталог + " -l:" + Путь("lock") + " " + typeof(Слушатель).Assembly.Location);
+                "--no-daemon -d:" + Каталог + " -l:" + Путь("lock") + " " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GARVOROServer.exe"));
             Запуск.UseShellExecute = false;
             Запуск.EnvironmentVariables["MONO_IOMAP"] = "all";
-            Запуск.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Каталог, "registry");
+            Запуск.EnvironmentVariables["MONO_REGISTRY_PATH"] = Путь("registry");
             Процесс = Process.Start(Запуск);
-            for (int i = 0; !Сервер.Слушает(Порт) && i < 200; i++)
-                System.Threading.Thread.Sleep(100);
+            Ждать(() => Слушает(Порт));
         }
 
-        public string Путь(params string[] Части)
+        public Служба(params string[] Устройства) : this(1, "", Устройства)
         {
-            return Path.Combine(Каталог, Path.Combine(Части));
         }
 
         /// <summary>
@@ -49,7 +43,7 @@ namespace Server.Тесты
             return Процесс.WaitForExit(20000);
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             if (!Процесс.HasExited)
                 Процесс.Kill();

@@ -19,11 +19,8 @@ namespace Server.Тесты
             using (Служба служба = new Служба("soft;M1;Login;Password;Company;Code"))
             {
                 Assert.True(Сервер.Слушает(служба.Порт));
-                Соединение соединение = new Соединение("127.0.0.1", служба.Порт);
-                соединение.ПакетЗапроса = new Пакет { ID = "LOGIN", data = System.Text.Encoding.UTF8.GetBytes("soft" + Environment.NewLine + "M1") };
-                Assert.True(соединение.ВыполнитьКоманду());
-                Assert.Equal("SESSION_ID", соединение.ОтветныйПакет.ID);
-                Assert.Contains(";M1;soft;LOGIN;", File.ReadAllText(служба.Путь("data", "log.txt")));
+                служба.Вход("soft", "M1");
+                Assert.Contains(";M1;soft;LOGIN;", служба.Журнал());
 
                 Assert.True(служба.Остановить());
                 Assert.False(Сервер.Слушает(служба.Порт));
@@ -56,7 +53,7 @@ namespace Server.Тесты
             using (Служба служба = new Служба("soft;S1;Login;Password;Company;Code;1;127.0.0.1;" + Порт + ";DIST1"))
             {
                 File.WriteAllText(служба.Путь("data", "S1", "ok.txt"), "#goods\n");
-                Assert.True(Ждать(() => !File.Exists(служба.Путь("data", "S1", "ok.txt"))));
+                Assert.True(Сервер.Ждать(() => !File.Exists(служба.Путь("data", "S1", "ok.txt"))));
                 lock (Полученные)
                 {
                     Assert.Equal("DATAFORSERVER", Полученные[0].ID);
@@ -66,20 +63,13 @@ namespace Server.Тесты
                 }
 
                 File.WriteAllText(служба.Путь("data", "S1", "bad.txt"), "#clients\n");
-                Assert.True(Ждать(() => File.Exists(служба.Путь("data", "S1", "bad.txt_"))));
+                Assert.True(Сервер.Ждать(() => File.Exists(служба.Путь("data", "S1", "bad.txt_"))));
                 Thread.Sleep(1000);
                 Assert.Equal(new[] { служба.Путь("data", "S1", "bad.txt_") }, Directory.GetFiles(служба.Путь("data", "S1")));
-                Assert.Contains("SERVER_EXCHANGE;bad.txt;True;False;ID: ERROR", File.ReadAllText(служба.Путь("data", "log.txt")));
+                Assert.Contains("SERVER_EXCHANGE;bad.txt;True;False;ID: ERROR", служба.Журнал());
                 lock (Полученные) Assert.Equal(2, Полученные.Count);
             }
             Центр.Stop();
-        }
-
-        static bool Ждать(Func<bool> Условие)
-        {
-            for (int i = 0; i < 100 && !Условие(); i++)
-                Thread.Sleep(100);
-            return Условие();
         }
     }
 }

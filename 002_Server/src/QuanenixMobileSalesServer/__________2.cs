@@ -47,7 +47,7 @@ namespace Server
             {
                 if (tcpl.Pending())
                 {
-                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ClientThread), tcpl);
+                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ClientThread), tcpl.AcceptSocket());
                 }
                 else
                 {
@@ -58,8 +58,7 @@ namespace Server
 
         private static void ClientThread(Object StateInfo)
         {
-            var tcpl = (System.Net.Sockets.TcpListener)StateInfo;
-            using (var mClient = tcpl.AcceptSocket())
+            using (var mClient = (System.Net.Sockets.Socket)StateInfo)
             {
                 try
                 {
