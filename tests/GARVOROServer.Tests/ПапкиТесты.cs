@@ -78,7 +78,7 @@ namespace Server.Тесты
         }
 
         [Fact]
-        public void UNLOAD_И_GPS_ЗаписываютДокументВПапку()
+        public void UNLOAD_И_GPS_ЗаписываютДокументВПапкуИСжатыйТоже()
         {
             using (Сервер сервер = new Сервер("soft;U1;Login;Password;Company;Code"))
             {
@@ -86,8 +86,14 @@ namespace Server.Тесты
 
                 Assert.Equal("OK", сервер.Запрос("UNLOAD", Сессия, Сервер.Документ("order1", "<Orders/>")).ID);
                 Assert.Equal("OK", сервер.Запрос("GPS", Сессия, Сервер.Документ("track1", "<GPS/>")).ID);
+                Пакет Сжатый = new Пакет { ID = "UNLOAD", Session = Сессия, data = Сервер.Документ("order2", "<Orders/>") };
+                Сжатый.Упаковать();
+                Соединение соединение = new Соединение("127.0.0.1", сервер.Порт) { ПакетЗапроса = Сжатый };
+                Assert.True(соединение.ВыполнитьКоманду());
+                Assert.Equal("OK", соединение.ОтветныйПакет.ID);
 
                 Assert.Equal("<Orders/>", File.ReadAllText(сервер.Путь("orders", "order1.xml")));
+                Assert.Equal("<Orders/>", File.ReadAllText(сервер.Путь("orders", "order2.xml")));
                 Assert.Equal("<GPS/>", File.ReadAllText(сервер.Путь("gps", "track1.xml")));
             }
         }

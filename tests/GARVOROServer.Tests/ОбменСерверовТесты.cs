@@ -1,0 +1,58 @@
+using System;
+using System.Text;
+using Xunit;
+
+namespace Server.Тесты
+{
+    /// <summary>
+    /// Обмен между серверами: вход и загрузка другого сервера (КлиентСервер), DATAFORSERVER,
+    /// разбор файлов и таблиц обмена до обращения к SQL Server
+    /// </summary>
+    public class ОбменСерверовТесты
+    {
+        [Fact]
+        public void КлиентСерверВходитНаДругойСерверИПолучаетСписокФайлов()
+        {
+            using (Сервер сервер = new Сервер("GARVORO;DIST1;Login;Password;Company;Code"))
+            {
+                сервер.Записать("#goods\n", "data", "DIST1", "goods.txt");
+
+                КлиентСервер клиент = new КлиентСервер("DIST1", "GARVORO", "DIST1", "127.0.0.1", сервер.Порт);
+                Assert.True(клиент.Авторизация());
+                Assert.Equal("goods.txt" + Environment.NewLine, Encoding.Default.GetString(клиент._ПолучитьДанные("getfiles")));
+
+                Assert.False(new КлиентСервер("DIST2", "GARVORO", "DIST2", "127.0.0.1", сервер.Порт).Авторизация());
+            }
+        }
+
+        [Fact]
+        public void DATAFORSERVER_БезБазыДанныхОтвечаетОшибкой()
+        {
+            using (Сервер сервер = new Сервер())
+            {
+                Пакет Запрос = new Пакет { ID = "DATAFORSERVER", Session = "DIST1", IDКоманды = "goods.txt", data = Encoding.UTF8.GetBytes("#goods\n") };
+                Соединение соединение = new Соединение("127.0.0.1", сервер.Порт) { ПакетЗапроса = Запрос };
+                Assert.True(соединение.ВыполнитьКоманду());
+
+                Assert.Equal("ERROR", соединение.ОтветныйПакет.ID);
+                Assert.StartsWith("Ошибка обработки goods.txt: ", соединение.ОтветныйПакет.ПолучитьДанныеВВидеСтрокиW());
+            }
+        }
+
+        [Fact]
+        public void НеизвестныйФайлИлиТаблицаДаютОшибкуБезОбращенияКБазе()
+        {
+            РезультатВыполнения Результат = Данные.ОбработкаФайла.ОбработатьФайл("goods.bin", new byte[0], "DIST1", "");
+            Assert.False(Результат.РезультатЛогика);
+            Assert.Equal("не найден обработчик для файла", Результат.РезультатСтрока);
+
+            Результат = Данные.ОбработкаФайла.ОбработатьФайл("unknown.txt", new byte[0], "DIST1", "");
+            Assert.False(Результат.РезультатЛогика);
+            Assert.Equal("Нет такой команды", Результат.РезультатСтрока);
+
+            Результат = ОбменMSSQL.ПолучитьДанные("DEVICE1", new[] { "unknown", "1" });
+            Assert.False(Результат.РезультатЛогика);
+            Assert.Equal("Command not found", Результат.РезультатСтрока);
+        }
+    }
+}
