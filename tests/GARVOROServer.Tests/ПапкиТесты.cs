@@ -135,5 +135,54 @@ namespace Server.Тесты
                 Assert.True(File.Exists(сервер.Путь("data", "C2", "clients.txt")));
             }
         }
+
+        [Fact]
+        public void UNLOAD_ПриSMTPSendОтправляетЗаказПисьмом()
+        {
+            string Письмо = null;
+            System.Net.Sockets.TcpListener Почта = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            Почта.Start();
+            new System.Threading.Thread(() =>
+            {
+                using (System.Net.Sockets.TcpClient к = Почта.AcceptTcpClient())
+                using (StreamReader r = new StreamReader(к.GetStream()))
+                using (StreamWriter w = new StreamWriter(к.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    StringBuilder Текст = new StringBuilder();
+                    bool ВДанных = false;
+                    w.WriteLine("220 test");
+                    for (string строка; (строка = r.ReadLine()) != null; )
+                    {
+                        Текст.AppendLine(строка);
+                        if (ВДанных) { if (строка == ".") { ВДанных = false; w.WriteLine("250 ok"); } }
+                        else if (строка == "DATA") { ВДанных = true; w.WriteLine("354 go"); }
+                        else if (строка == "QUIT") { w.WriteLine("221 bye"); break; }
+                        else w.WriteLine("250 ok");
+                    }
+                    Письмо = Текст.ToString();
+                }
+            }) { IsBackground = true }.Start();
+            const string Ключ = @"HKEY_LOCAL_MACHINE\Software\Quanenix\GARVORO";
+            Microsoft.Win32.Registry.SetValue(Ключ, "SMTPSend", "True");
+            Microsoft.Win32.Registry.SetValue(Ключ, "SMTPServer", "127.0.0.1");
+            Microsoft.Win32.Registry.SetValue(Ключ, "SMTPPort", ((System.Net.IPEndPoint)Почта.LocalEndpoint).Port);
+            Microsoft.Win32.Registry.SetValue(Ключ, "SMTPRecipient", "orders@example.com");
+            Microsoft.Win32.Registry.SetValue(Ключ, "SMTPFrom", "garvoro@example.com");
+            try
+            {
+                using (Сервер сервер = new Сервер("soft;E1;Login;Password;Company;Code"))
+                {
+                    Assert.Equal("OK", сервер.Запрос("UNLOAD", сервер.Вход("soft", "E1"), Сервер.Документ("order1", "<Orders/>")).ID);
+                    Assert.True(Сервер.Ждать(() => Письмо != null));
+                    Assert.Contains("RCPT TO:<orders@example.com>", Письмо);
+                    Assert.Contains("Order.xml", Письмо);
+                }
+            }
+            finally
+            {
+                Microsoft.Win32.Registry.SetValue(Ключ, "SMTPSend", "False");
+                Почта.Stop();
+            }
+        }
     }
 }
