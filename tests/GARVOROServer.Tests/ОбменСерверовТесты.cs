@@ -31,11 +31,10 @@ namespace Server.Тесты
             using (Сервер сервер = new Сервер())
             {
                 Пакет Запрос = new Пакет { ID = "DATAFORSERVER", Session = "DIST1", IDКоманды = "goods.txt", data = Encoding.UTF8.GetBytes("#goods\n") };
-                Соединение соединение = new Соединение("127.0.0.1", сервер.Порт) { ПакетЗапроса = Запрос };
-                Assert.True(соединение.ВыполнитьКоманду());
+                Пакет Ответ = сервер.Запрос(Запрос);
 
-                Assert.Equal("ERROR", соединение.ОтветныйПакет.ID);
-                Assert.StartsWith("Ошибка обработки goods.txt: ", соединение.ОтветныйПакет.ПолучитьДанныеВВидеСтрокиW());
+                Assert.Equal("ERROR", Ответ.ID);
+                Assert.StartsWith("Ошибка обработки goods.txt: ", Ответ.ПолучитьДанныеВВидеСтрокиW());
             }
         }
 

@@ -88,9 +88,7 @@ namespace Server.Тесты
                 Assert.Equal("OK", сервер.Запрос("GPS", Сессия, Сервер.Документ("track1", "<GPS/>")).ID);
                 Пакет Сжатый = new Пакет { ID = "UNLOAD", Session = Сессия, data = Сервер.Документ("order2", "<Orders/>") };
                 Сжатый.Упаковать();
-                Соединение соединение = new Соединение("127.0.0.1", сервер.Порт) { ПакетЗапроса = Сжатый };
-                Assert.True(соединение.ВыполнитьКоманду());
-                Assert.Equal("OK", соединение.ОтветныйПакет.ID);
+                Assert.Equal("OK", сервер.Запрос(Сжатый).ID);
 
                 Assert.Equal("<Orders/>", File.ReadAllText(сервер.Путь("orders", "order1.xml")));
                 Assert.Equal("<Orders/>", File.ReadAllText(сервер.Путь("orders", "order2.xml")));

@@ -73,12 +73,16 @@ namespace Server.Тесты
             File.WriteAllText(Путь(Части), Текст);
         }
 
-        public Пакет Запрос(string ID, string Сессия, byte[] Данные)
+        public Пакет Запрос(Пакет ПакетЗапроса)
         {
-            Соединение соединение = new Соединение("127.0.0.1", Порт);
-            соединение.ПакетЗапроса = new Пакет { ID = ID, Session = Сессия, IDКоманды = "1", data = Данные };
+            Соединение соединение = new Соединение("127.0.0.1", Порт) { ПакетЗапроса = ПакетЗапроса };
             Assert.True(соединение.ВыполнитьКоманду(), соединение.Ошибка);
             return соединение.ОтветныйПакет;
+        }
+
+        public Пакет Запрос(string ID, string Сессия, byte[] Данные)
+        {
+            return Запрос(new Пакет { ID = ID, Session = Сессия, IDКоманды = "1", data = Данные });
         }
 
         public Пакет Запрос(string ID, string Сессия, string Данные)
@@ -143,7 +147,8 @@ namespace Server.Тесты
 
         public virtual void Dispose()
         {
-            слушатель.Стоп();
+            if (слушатель != null)
+                слушатель.Стоп();
             try
             {
                 Directory.Delete(Каталог, true);

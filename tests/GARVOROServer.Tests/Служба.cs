@@ -47,11 +47,7 @@ namespace Server.Тесты
         {
             if (!Процесс.HasExited)
                 Процесс.Kill();
-            try
-            {
-                Directory.Delete(Каталог, true);
-            }
-            catch { }
+            base.Dispose();
         }
     }
 }

@@ -52,6 +52,7 @@ namespace Server.Тесты
 
             using (Служба служба = new Служба("soft;S1;Login;Password;Company;Code;1;127.0.0.1;" + Порт + ";DIST1"))
             {
+                Thread.Sleep(1000); // Монитор включает слежение в своем потоке, независимо от порта
                 File.WriteAllText(служба.Путь("data", "S1", "ok.txt"), "#goods\n");
                 Assert.True(Сервер.Ждать(() => !File.Exists(служба.Путь("data", "S1", "ok.txt"))));
                 lock (Полученные)
