@@ -228,7 +228,7 @@ namespace Server.Данные
                             rr.name = читатель.GetString(1);
                             rr.ws_id = ws_id;
                             rr.deleted = Convert.ToBoolean(читатель.GetValue(3));
-                            rr.updated = читатель.GetDateTime(4).Millisecond;
+                            rr.updated = OrderStatus.getDateInMilisecondsJava(читатель.GetDateTime(4));
                             rr.is_error = Convert.ToBoolean(читатель.GetValue(5));
                             rr.is_block = Convert.ToBoolean(читатель.GetValue(6));
                             l.Add(rr);

@@ -309,7 +309,7 @@ namespace Server.Данные {
             return clients;
         }
 
-        private static long getDateInMilisecondsJava(DateTime _date)
+        internal static long getDateInMilisecondsJava(DateTime _date)
         {
             DateTime javadateRef = new DateTime(1970, 1, 1, 0, 0, 0, 0); // Jan 1, 1970            
             DateTime time = _date;

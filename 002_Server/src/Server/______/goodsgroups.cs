@@ -291,7 +291,7 @@ namespace Server.Данные
                             goods_group.name = (запись.GetString(1));
                             goods_group.ws_id = (ws_id);
                             goods_group.deleted = Convert.ToBoolean(запись.GetValue(3));
-                            goods_group.updated = запись.GetDateTime(4).Millisecond;
+                            goods_group.updated = OrderStatus.getDateInMilisecondsJava(запись.GetDateTime(4));
                             custlist.Add(goods_group);
 
                         }

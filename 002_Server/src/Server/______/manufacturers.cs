@@ -226,7 +226,7 @@ namespace Server.Данные
                             data.ws_id = ws_id;
                             data.deleted = Convert.ToBoolean(rdr.GetValue(3));
 
-                            data.updated = rdr.GetDateTime(4).Millisecond;
+                            data.updated = OrderStatus.getDateInMilisecondsJava(rdr.GetDateTime(4));
                             Result.Add(data);
                         }
                         rdr.Close();

@@ -197,7 +197,7 @@ namespace Server.Данные
                             item.name = Чтение.GetString(1);
                             item.ws_id = ws_id;
                             item.deleted = Convert.ToBoolean(Чтение.GetValue(3));
-                            item.updated = Чтение.GetDateTime(4).Millisecond;
+                            item.updated = OrderStatus.getDateInMilisecondsJava(Чтение.GetDateTime(4));
                             listОбъектов.Add(item);                            
                         }
                         Чтение.Close();

@@ -251,7 +251,7 @@ namespace Server.Данные
                             o1.name = РезультатЗапроса.GetString(1);
                             o1.ws_id = ws_id;
                             o1.deleted = System.Convert.ToBoolean(РезультатЗапроса.GetValue(3));
-                            o1.updated = РезультатЗапроса.GetDateTime(4).Millisecond;
+                            o1.updated = OrderStatus.getDateInMilisecondsJava(РезультатЗапроса.GetDateTime(4));
                             o1.visible = System.Convert.ToBoolean(РезультатЗапроса.GetValue(5));
                             r.Add(o1);
                         }

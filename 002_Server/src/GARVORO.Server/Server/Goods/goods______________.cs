@@ -264,7 +264,7 @@ namespace Server.Данные
                                 rec.name = ДанныеСтроки.GetString(1);
                                 rec.ws_id = ws_id;
                                 rec.deleted = Convert.ToBoolean(ДанныеСтроки.GetValue(3));
-                                rec.updated = ДанныеСтроки.GetDateTime(4).Millisecond;
+                                rec.updated = OrderStatus.getDateInMilisecondsJava(ДанныеСтроки.GetDateTime(4));
                                 rec.manufacturer_code = ДанныеСтроки.GetString(5);
                                 rec.goods_group_code = ДанныеСтроки.GetString(6);
                                 rec.units_measurement_code = ДанныеСтроки.GetString(7);

@@ -357,7 +357,7 @@ namespace Server.Данные
                                 rec.storage_code = ДанныеСтроки.GetString(1);
                                 rec.ws_id = ws_id;
                                 rec.value = Math.Round(Convert.ToDouble(ДанныеСтроки.GetValue(3)), 3);
-                                rec.updated = ДанныеСтроки.GetDateTime(4).Millisecond;
+                                rec.updated = OrderStatus.getDateInMilisecondsJava(ДанныеСтроки.GetDateTime(4));
                                 rec.deleted = (rec.value == 0);
 
                                 lRes.Add(rec);

@@ -224,7 +224,7 @@ namespace Server.Данные
                         _client.ws_id = ws_id;
 
                         _client.deleted = Convert.ToBoolean(dr.GetValue(3));
-                        _client.updated = dr.GetDateTime(4).Millisecond;
+                        _client.updated = OrderStatus.getDateInMilisecondsJava(dr.GetDateTime(4));
 
                         itemList.Add(_client);
                     }

@@ -259,7 +259,7 @@ namespace Server.Данные
                             tr.amount = rdr.GetDouble(6);
                             tr.discount = rdr.GetDouble(7);
                             tr.total = rdr.GetDouble(8);
-                            tr.updated = rdr.GetDateTime(10).Millisecond;
+                            tr.updated = OrderStatus.getDateInMilisecondsJava(rdr.GetDateTime(10));
                             tr.deleted = Convert.ToBoolean(rdr.GetValue(11));
                             objects.Add(tr);
                         }

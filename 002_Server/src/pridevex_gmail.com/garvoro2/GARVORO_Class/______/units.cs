@@ -245,7 +245,7 @@ namespace Server.Данные
                             c.goods_units_name_code = Читатель.GetString(2);
                             c.ws_id = ws_id;
                             c.rate = Math.Round(Convert.ToDouble(Читатель.GetValue(3)), 2);
-                            c.updated = Читатель.GetDateTime(4).Millisecond;
+                            c.updated = OrderStatus.getDateInMilisecondsJava(Читатель.GetDateTime(4));
                             c.barcode = Читатель.GetString(5);
                             c.deleted = Convert.ToBoolean(Читатель.GetValue(6));
                             dataList.Add(c);
