@@ -51,6 +51,13 @@ namespace Server.Тесты
         }
 
         [Fact]
+        public void УдаленныйАдресУдаленИДляОбщегоКодаОбъектовОблака()
+        {
+            org.quanenix.objects.base_object адрес = new org.quanenix.objects.address().getObjectFromJson("{\"c\":\"A1\",\"d\":true}");
+            Assert.True(адрес.deleted);
+        }
+
+        [Fact]
         public void StartБезОблакаЗавершаетсяБезИсключения()
         {
             new Cloud.Cloud("WS1", "Дистрибьютор", "http://127.0.0.1:" + Сервер.СвободныйПорт(), "user", "pass").Start(true, true);

@@ -8,8 +8,6 @@ namespace org.quanenix.objects {
         public string code;
         [JsonProperty(PropertyName = "n")]
         public string name;
-        [JsonProperty(PropertyName = "d")]
-        public new bool deleted;
 
 
         [JsonProperty(PropertyName = "cc")]
