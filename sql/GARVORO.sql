@@ -558,7 +558,6 @@ END
 GO
 CREATE PROCEDURE [Update_Exchange_Status]
     @id nvarchar(50) = NULL,
-    @_id nvarchar(50) = NULL,
     @OwnerId nvarchar(50) = NULL,
     @Distributor nvarchar(50) = NULL,
     @DeviceID nvarchar(50) = NULL,
@@ -568,10 +567,9 @@ AS
 BEGIN
     SET NOCOUNT ON;
     -- a document sent to another server: its id is the exchange row's _id
-    SET @_id = ISNULL(@_id, @id);
-    UPDATE [exchange] SET [Updated] = @Updated, [Sent] = 1 WHERE [_id] = @_id AND [DeviceID] = @DeviceID AND [dataTable] = @dataTable;
+    UPDATE [exchange] SET [Updated] = @Updated, [Sent] = 1 WHERE [_id] = @id AND [DeviceID] = @DeviceID AND [dataTable] = @dataTable;
     IF @@ROWCOUNT = 0
-        INSERT INTO [exchange] ([_id], [ID], [Distributor], [DeviceID], [dataTable], [Updated], [Sent]) VALUES (@_id, @_id, ISNULL(@Distributor, @DeviceID), @DeviceID, @dataTable, @Updated, 1);
+        INSERT INTO [exchange] ([_id], [ID], [Distributor], [DeviceID], [dataTable], [Updated], [Sent]) VALUES (@id, @id, ISNULL(@Distributor, @DeviceID), @DeviceID, @dataTable, @Updated, 1);
 END
 GO
 CREATE PROCEDURE [Update_OrderCap]

@@ -40,7 +40,7 @@ namespace Server.Тесты
         }
 
         [Fact]
-        public void DOWNLOAD_ОтдаетФайлУстройстваИначеОбщийИначеОшибку403()
+        public void DOWNLOAD_ОтдаетФайлУстройстваИначеОбщийИначеОшибку403_НоНеФайлВнеПапок()
         {
             using (Сервер сервер = new Сервер("soft;D1;Login;Password;Company;Code"))
             {
@@ -54,8 +54,15 @@ namespace Server.Тесты
 
                 Assert.Equal("#clients\n", сервер.Запрос("DOWNLOAD", Сессия, "clients").ПолучитьДанныеВВидеСтрокиW());
                 Assert.Equal("#goods\n", сервер.Запрос("DOWNLOAD", Сессия, "goods").ПолучитьДанныеВВидеСтрокиW());
+                // общий файл, который в это же время читает другое устройство
+                using (new FileStream(сервер.Путь("data", "ALL", "goods.txt"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                    Assert.Equal("#goods\n", сервер.Запрос("DOWNLOAD", Сессия, "goods").ПолучитьДанныеВВидеСтрокиW());
 
                 Ответ = сервер.Запрос("DOWNLOAD", Сессия, "prices");
+                Assert.Equal("ERROR", Ответ.ID);
+                Assert.StartsWith("403", Ответ.ПолучитьДанныеВВидеСтрокиW());
+
+                Ответ = сервер.Запрос("DOWNLOAD", Сессия, "../devices");
                 Assert.Equal("ERROR", Ответ.ID);
                 Assert.StartsWith("403", Ответ.ПолучитьДанныеВВидеСтрокиW());
             }
@@ -97,7 +104,7 @@ namespace Server.Тесты
         }
 
         [Fact]
-        public void UNLOAD_ВнеПапкиЗаказовИлиСНевернойСессиейОтклоняется()
+        public void UNLOAD_ВнеПапкиЗаказовСНевернойСессиейИлиОборванныйОтклоняется()
         {
             using (Сервер сервер = new Сервер("soft;U2;Login;Password;Company;Code"))
             {
@@ -108,6 +115,16 @@ namespace Server.Тесты
 
                 Assert.Equal("SESSION_ERROR", сервер.Запрос("UNLOAD", "bad", Сервер.Документ("order3", "<Orders/>")).ID);
                 Assert.False(File.Exists(сервер.Путь("orders", "order3.xml")));
+
+                // соединение закрыто, когда пришла только часть документа
+                byte[] Пакет = new Пакет { ID = "UNLOAD", Session = Сессия, data = Сервер.Документ("order4", "<Orders><Order/></Orders>") }.GetBytes();
+                using (System.Net.Sockets.TcpClient к = new System.Net.Sockets.TcpClient("127.0.0.1", сервер.Порт))
+                {
+                    к.GetStream().Write(Пакет, 0, 160 + 48 + 8);
+                    к.Client.Shutdown(System.Net.Sockets.SocketShutdown.Send);
+                    к.GetStream().Read(new byte[1], 0, 1); // сервер закончил с пакетом и закрыл соединение
+                }
+                Assert.False(File.Exists(сервер.Путь("orders", "order4.xml")));
             }
         }
 
@@ -121,6 +138,9 @@ namespace Server.Тесты
 
                 Assert.Equal("OK", сервер.Запрос("DOWNLOAD_CONFIRM", Сессия, "clients").ID);
                 Assert.False(File.Exists(сервер.Путь("data", "C1", "clients.txt")));
+
+                Assert.Equal("ERROR", сервер.Запрос("DOWNLOAD_CONFIRM", Сессия, "../devices").ID);
+                Assert.True(File.Exists(сервер.Путь("data", "devices.txt")));
             }
             using (Сервер сервер = new Сервер("soft;C2;Login;Password;Company;Code"))
             {

@@ -43,6 +43,8 @@ namespace Server
                     передатчик = new Передатчик(ns, s1);
                     _ВходящийПакет = приемник.ПолучитьПакет();
                     Команда = _ВходящийПакет;
+                    if (!Команда.ДанныеЗагружены)
+                        return;
 
                     switch (Команда.ID)
                     {
@@ -416,16 +418,17 @@ namespace Server
                     РезультатПодтверждения.РезультатСтрока = "";
                     string path = "";
                     path += FileName;
-                    path = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial, path);
+                    string Base_dir = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial);
+                    path = System.IO.Path.Combine(Base_dir, path);
 
                     if (Настройки.УдалятьФайлыПослеУспешнойСинхронизации)
                     {
-                        if (System.IO.File.Exists(path))
+                        if (System.IO.File.Exists(path) && Документ.ВнутриКаталога(Base_dir, path))
                         {
                             System.IO.File.Delete(path);
                             РезультатПодтверждения.РезультатЛогика = true;
                         }
-                        else if (System.IO.File.Exists(path + ".txt"))
+                        else if (System.IO.File.Exists(path + ".txt") && Документ.ВнутриКаталога(Base_dir, path + ".txt"))
                         {
                             System.IO.File.Delete(path + ".txt");
                             РезультатПодтверждения.РезультатЛогика = true;
@@ -543,7 +546,7 @@ namespace Server
                             FileName = shared_path;
                         }
 
-                        if (System.IO.File.Exists(FileName)) Ответ.ID = "OK";
+                        if (System.IO.File.Exists(FileName) && (Документ.ВнутриКаталога(Base_dir, FileName) || Документ.ВнутриКаталога(System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "ALL"), FileName))) Ответ.ID = "OK";
                         else
                         {
                             Ответ.ID = "ERROR";
@@ -664,7 +667,7 @@ namespace Server
             System.IO.FileStream FileReader = null;
             try
             {
-                FileReader = new System.IO.FileStream(path, System.IO.FileMode.Open);
+                FileReader = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                 long fileSize = FileReader.Length;
                 long nTotalBytes = 0;
                 byte[] DataBuffer = new byte[buffSize];

@@ -32,6 +32,7 @@ namespace ServerService
             Int32 ПрочитаноРезультат;
             int ЕдиничныйРазмер = 1;
             Byte[] data = new Byte[ЕдиничныйРазмер];
+            System.IO.MemoryStream Байты = new System.IO.MemoryStream();
             Boolean Цикл = true;
             {
                 try
@@ -39,10 +40,12 @@ namespace ServerService
                     while (Цикл && s1.Connected)
                     {
                         ПрочитаноРезультат = ns.Read(data, 0, data.Length);
-                        for (Int32 i = 0; i < ПрочитаноРезультат; i++)
+                        if (ПрочитаноРезультат == 0)
                         {
-                            Строка = Строка + Convert.ToString((char)data[i]);
+                            break;
                         }
+                        Байты.Write(data, 0, ПрочитаноРезультат);
+                        Строка = System.Text.Encoding.Default.GetString(Байты.ToArray());
                         if (Строка.IndexOf(Environment.NewLine) >= 0)
                         {
                             Строка = Строка.Replace(Environment.NewLine, "");
@@ -83,6 +86,10 @@ namespace ServerService
                 while (ёё && s1.Connected)
                 {
                     Int32 ПолученоБайт = ns.Read(data, 0, data.Length);
+                    if (ПолученоБайт == 0)
+                    {
+                        break;
+                    }
                     step2.Write(data, 0, ПолученоБайт);
                     СуммаПринятыхБайт = СуммаПринятыхБайт + ПолученоБайт;
                     if (СуммаПринятыхБайт >= РазмерФайла)
@@ -90,7 +97,7 @@ namespace ServerService
                         ёё = false;
                     }
                 }
-                Результат = true;
+                Результат = СуммаПринятыхБайт >= РазмерФайла;
 
             }
             finally
@@ -231,13 +238,13 @@ namespace ServerService
                     ПолучаемоеЧисло = Convert.ToInt32(st);
                 }
                 catch { }
+                Результат.ДанныеЗагружены = true;
                 if (ПолучаемоеЧисло > 0)
                 {
                     Результат.data = new Byte[ПолучаемоеЧисло];
-                    ПолучитьМассивБайт(Результат.data);
+                    Результат.ДанныеЗагружены = ПолучитьМассивБайт(Результат.data);
                 }
-                Результат.ДанныеЗагружены = true;
-                if (Результат.Упаковано)
+                if (Результат.ДанныеЗагружены && Результат.Упаковано)
                 {
                     Результат.Распаковать();
                 }

@@ -26,12 +26,7 @@ namespace Server
                 _А1 = _А1 + System.Environment.NewLine;
 
             bool r = false;
-            char[] c = _А1.ToCharArray();
-            byte[] d = new byte[c.Length];
-            for (int g = 0; g < c.Length; g++)
-            {
-                d[g] = (byte)c[g];
-            }
+            byte[] d = System.Text.Encoding.Default.GetBytes(_А1);
 
             try
             {
@@ -142,7 +137,7 @@ namespace Server
 
 
             this.ns.Flush();
-            r = true;
+            r = ПереданоБайт >= ВсегоБайт;
 
             return r;
         }

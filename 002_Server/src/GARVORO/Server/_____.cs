@@ -83,7 +83,7 @@ namespace Server
             FileStream fs = null;
             try
             {
-                fs = new FileStream(path, FileMode.Open);
+                fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 long OriginalFileLength = fs.Length;
                 long offset = 0;

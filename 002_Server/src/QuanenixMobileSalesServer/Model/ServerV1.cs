@@ -87,7 +87,7 @@ namespace Server
                 {
                     имяФайла += "rates.txt";
                 }
-                if (System.IO.File.Exists(имяФайла))
+                if (System.IO.File.Exists(имяФайла) && Документ.ВнутриКаталога(Каталог_для_файлов.Trim(), имяФайла))
                 {
                     передатчик.ПередатьЦелоеЧисло(1);
                     var размер = ПолучитьРазмерФайла(имяФайла);
@@ -99,7 +99,7 @@ namespace Server
                         ns.WriteByte((byte)размер22[i]);
                     }
                     ns.Flush();
-                    var Файл = new System.IO.FileStream(имяФайла, System.IO.FileMode.Open);
+                    var Файл = new System.IO.FileStream(имяФайла, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
                     int chunkSize = 512;
                     int numberOfSize = (размер - (размер % chunkSize)) / chunkSize;
                     byte[] confirm = new Byte[chunkSize];
@@ -163,7 +163,7 @@ namespace Server
         private int ПолучитьРазмерФайла(string ИмяФайла)
         {
             int результат = 0;
-            System.IO.FileStream Файл = new System.IO.FileStream(ИмяФайла, System.IO.FileMode.Open);
+            System.IO.FileStream Файл = new System.IO.FileStream(ИмяФайла, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
             while (Файл.ReadByte() > -1)
                 результат++;
 

@@ -43,7 +43,7 @@ namespace Server.Cloud
                             else
                             {
                                 Cloud cloud_obj = new Cloud(ws_id, ws_name, CloudServer, username, password);
-                                if (download)
+                                if (upload || download)
                                 {
                                     cloud_obj.Start(upload, download);
                                 }

@@ -258,7 +258,7 @@ namespace Server
                 команда.CommandType = System.Data.CommandType.StoredProcedure;
                 команда.CommandText = "[Update_Exchange_Status]";
                 команда.Parameters.Clear();
-                команда.Parameters.Add(new SqlParameter("_id", xo.ID));
+                команда.Parameters.Add(new SqlParameter("id", xo.ID));
                 команда.Parameters.Add(new SqlParameter("DeviceID", xo.Distributor));
                 команда.Parameters.Add(new SqlParameter("dataTable", "OrderCap"));
                 команда.Parameters.Add(new SqlParameter("Updated", xo.ServerTimestamp));

@@ -59,6 +59,7 @@ namespace Server.Данные
                     catch (System.Exception e)
                     {
                         string s = e.Message;
+                        throw;
                     }
                 }
 
@@ -264,7 +265,7 @@ for xml path('')) ";
                                 Where t2.updated is null ";
             if (!ТолькоИзменения)
             {
-                text += @" AND t2._id in 
+                text += @" AND t1._id in 
                     (Select _id from [" + НаименованиеТаблицы + "] Where Rate > 0)";
             }
 
@@ -362,7 +363,7 @@ for xml path('')) ";
                             _goods_price.price_code = dr.GetString(1);
                             _goods_price.ws_id = ws_id;
                             _goods_price.value = Math.Round(Convert.ToDouble(dr.GetValue(3)),2);
-                            _goods_price.updated = dr.GetDateTime(4).Millisecond;
+                            _goods_price.updated = OrderStatus.getDateInMilisecondsJava(dr.GetDateTime(4));
                             if(_goods_price.value == 0)
                                 _goods_price.deleted = true;
                             else

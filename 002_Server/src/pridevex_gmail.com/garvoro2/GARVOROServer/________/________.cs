@@ -107,7 +107,7 @@ namespace Server
             return Результат;
         }
 
-        private static bool ВнутриКаталога(string каталог, string фн)
+        internal static bool ВнутриКаталога(string каталог, string фн)
         {
             try
             {
