@@ -66,7 +66,7 @@ namespace Server
                     int i = 0;
                     try
                     {
-                        i = int.Parse(Общий.AAE.SetOrder(устройство.Serial, устройство.Soft, ПолучитьДанныеВВидеСтроки()));
+                        i = int.Parse(Общий.Web1C.SetOrder(устройство.Serial, устройство.Soft, ПолучитьДанныеВВидеСтроки()));
 
                     }
                     catch (Exception ex)

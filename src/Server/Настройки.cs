@@ -38,8 +38,8 @@ namespace Server
 				СтрокаПодключения = (string)Microsoft.Win32.Registry.GetValue(RegMainPath, "ConnectionString", "Persist Security Info=False;Integrated Security=true;Initial Catalog=GARVORO;Server=localhost");
 				ЦентральныйСерверВРаспределеннойСистеме = Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(RegMainPath, "CentralServer", false));
 				if ((ТипСинхронизации == 2)) {
-					Общий.AAE.Url = WebService1CURL;
-					Общий.AAE.Credentials = new NetworkCredential(WebService1CLogin, WebService1CPassword);
+					Общий.Web1C.Url = WebService1CURL;
+					Общий.Web1C.Credentials = new NetworkCredential(WebService1CLogin, WebService1CPassword);
 				}
 			 }
 		}

@@ -11,7 +11,7 @@ namespace Server
     /// </summary>
     public class Общий
     {
-        public static QuanenixGARVOROExchange AAE = new QuanenixGARVOROExchange();
+        public static QuanenixGARVOROExchange Web1C = new QuanenixGARVOROExchange();
         public static Hashtable пулУстройств = Hashtable.Synchronized(new Hashtable());
         public static Hashtable пулСессий = Hashtable.Synchronized(new Hashtable());
         public static Hashtable пулАктивныхУстройств = Hashtable.Synchronized(new Hashtable());

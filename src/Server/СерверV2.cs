@@ -574,13 +574,13 @@ namespace Server
                     return;
                 }
 
-                if (Настройки.ТипСинхронизации == ТипыСинхронизации.AAE)
+                if (Настройки.ТипСинхронизации == ТипыСинхронизации.Web1C)
                 {
                     string strResult = "";
                     string Error = "";
                     try
                     {
-                        strResult = Общий.AAE.GetData(ТипУстройства.Serial, ТипУстройства.Soft, FileName);
+                        strResult = Общий.Web1C.GetData(ТипУстройства.Serial, ТипУстройства.Soft, FileName);
                     }
                     catch (Exception ex)
                     {
@@ -608,7 +608,7 @@ namespace Server
 
                         try
                         {
-                            Общий.AAE.StatusOfExchange(ТипУстройства.Serial, ТипУстройства.Soft, FileName, "0", strError);
+                            Общий.Web1C.StatusOfExchange(ТипУстройства.Serial, ТипУстройства.Soft, FileName, "0", strError);
                         }
                         catch { }
 

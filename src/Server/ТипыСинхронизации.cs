@@ -6,7 +6,7 @@ namespace Server
     internal static class ТипыСинхронизации
     {
         public const int Папки = 1;
-        public const int AAE = 2;
+        public const int Web1C = 2;
         public const int MSSQL = 3;
     }
 }

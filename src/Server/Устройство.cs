@@ -269,7 +269,7 @@ namespace Server
                 {
                     try
                     {
-                        var результат = Общий.AAE.GetDevices();
+                        var результат = Общий.Web1C.GetDevices();
                         Общий.пулУстройств.Clear();
                         foreach (var x in результат.Split('\n'))
                         {
@@ -371,7 +371,7 @@ namespace Server
             {
                 try
                 {
-                    Общий.AAE.SetDevice(this.Soft, this.Serial);
+                    Общий.Web1C.SetDevice(this.Soft, this.Serial);
                 }
                 catch
                 {
