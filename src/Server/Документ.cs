@@ -48,7 +48,7 @@ namespace Server
             bool Результат = false;
             switch (Настройки.ТипСинхронизации)
             {
-                case 1:
+                case ТипыСинхронизации.Папки:
                     if (ЭтоGPS)
                     {
                         string фн = Path.Combine(Настройки.КаталогGPS, Идентификатор + ".xml");
@@ -62,7 +62,7 @@ namespace Server
                             Результат = Общий.SaveFile(data, фн, false);
                     }
                     break;
-                case 2:
+                case ТипыСинхронизации.Web1C:
                     int i = 0;
                     try
                     {
@@ -79,7 +79,7 @@ namespace Server
 
                     }
                     break;
-                case 3:
+                case ТипыСинхронизации.MSSQL:
                     //Запись документов в SQL
                     if (ЭтоGPS)
                     {

@@ -18,7 +18,7 @@ namespace Server
 		public static string WebService1CPassword = "";
 		public static bool ЦентральныйСерверВРаспределеннойСистеме = false;
 		public static bool ОтправлятьЗаказыНаЭлектронку = false;
-		public static int ТипСинхронизации = 1;
+		public static int ТипСинхронизации = ТипыСинхронизации.Папки;
 		public static string СтрокаПодключения = "";
 		public static object o1 = new object();
 		public static void ОбновитьНастройки()
@@ -37,7 +37,7 @@ namespace Server
 				DemoРежим = Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(RegMainPath, "DEMO", false));
 				СтрокаПодключения = (string)Microsoft.Win32.Registry.GetValue(RegMainPath, "ConnectionString", "Persist Security Info=False;Integrated Security=true;Initial Catalog=GARVORO;Server=localhost");
 				ЦентральныйСерверВРаспределеннойСистеме = Convert.ToBoolean(Microsoft.Win32.Registry.GetValue(RegMainPath, "CentralServer", false));
-				if ((ТипСинхронизации == 2)) {
+				if (ТипСинхронизации == ТипыСинхронизации.Web1C) {
 					Общий.Web1C.Url = WebService1CURL;
 					Общий.Web1C.Credentials = new NetworkCredential(WebService1CLogin, WebService1CPassword);
 				}

@@ -242,7 +242,7 @@ namespace Server
         {
             try
             {
-                if (Настройки.ТипСинхронизации == 1)
+                if (Настройки.ТипСинхронизации == ТипыСинхронизации.Папки)
                 {
                     var ПутьКФайлу = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "devices.txt");
                     if (!System.IO.File.Exists(ПутьКФайлу))
@@ -265,7 +265,7 @@ namespace Server
                     {
                     }
                 }
-                else if (Настройки.ТипСинхронизации == 2)
+                else if (Настройки.ТипСинхронизации == ТипыСинхронизации.Web1C)
                 {
                     try
                     {
@@ -281,7 +281,7 @@ namespace Server
                     {
                     }
                 }
-                else if (Настройки.ТипСинхронизации == 3)
+                else if (Настройки.ТипСинхронизации == ТипыСинхронизации.MSSQL)
                 {
                     using (System.Data.SqlClient.SqlConnection подключение = new System.Data.SqlClient.SqlConnection(Настройки.СтрокаПодключения))
                     {
@@ -349,7 +349,7 @@ namespace Server
         public void ДобавитьНовоеУстройство()
         {
             //Добавление новых устройств.
-            if (Настройки.ТипСинхронизации == 1)
+            if (Настройки.ТипСинхронизации == ТипыСинхронизации.Папки)
             {
                 var ФайлУстройств = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "devices.txt");
                 var Создаем = false;
@@ -367,7 +367,7 @@ namespace Server
                     fileStream.Close();
                 }
             }
-            else if (Настройки.ТипСинхронизации == 2)
+            else if (Настройки.ТипСинхронизации == ТипыСинхронизации.Web1C)
             {
                 try
                 {
@@ -377,7 +377,7 @@ namespace Server
                 {
                 }
             }
-            else if (Настройки.ТипСинхронизации == 3)
+            else if (Настройки.ТипСинхронизации == ТипыСинхронизации.MSSQL)
             {
                 this.Добавить();
             }
