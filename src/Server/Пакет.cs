@@ -22,7 +22,7 @@ namespace Server
             }
             for (int i = СтрокаМассив.Length; i < РазмерМассива; i++)
             {
-                Результат[i] = 0000;
+                Результат[i] = 0;
             }
             return Результат;
         }
@@ -34,8 +34,8 @@ namespace Server
             int РазмерМассива = 0;
             if (data != null)
                 РазмерМассива = data.Length;
-            Byte[] SessionМассив = ПолучитьСтрокуМассивом(Session.ToString(), 47);
-            Byte[] IDКомандыМассив = ПолучитьСтрокуМассивом(IDКоманды.ToString(), 48);
+            Byte[] SessionМассив = ПолучитьСтрокуМассивом(Session, 47);
+            Byte[] IDКомандыМассив = ПолучитьСтрокуМассивом(IDКоманды, 48);
             Byte[] РазмерДанныхМассив = ПолучитьСтрокуМассивом(РазмерМассива.ToString(), 32);
             
             Int32 РазмерПакета = IDМассив.Length + SessionМассив.Length + 1+ IDКомандыМассив.Length + РазмерДанныхМассив.Length + РазмерМассива;
@@ -91,24 +91,20 @@ namespace Server
 
         public String ПолучитьДанныеВВидеСтроки()
         {
-            string СтрокаДанных = System.Text.Encoding.UTF8.GetString(data);
-            return СтрокаДанных;
+            return System.Text.Encoding.UTF8.GetString(data);
         }
         public String ПолучитьДанныеВВидеСтрокиW()
         {
             if (data == null)
                 return "";
-            string СтрокаДанных = System.Text.Encoding.Default.GetString(data);
-            return СтрокаДанных;
+            return System.Text.Encoding.Default.GetString(data);
         }  
         
         public void УпаковатьСтрокуВМассив(String Строка)
         {
             if (Строка == null)
                 Строка = "";
-            System.Text.Encoding РусскиеБукавы = System.Text.Encoding.Default;
-            Byte[] МассивДанных = РусскиеБукавы.GetBytes(Строка);
-            data = МассивДанных;
+            data = System.Text.Encoding.Default.GetBytes(Строка);
         }
 
         internal void Упаковать()

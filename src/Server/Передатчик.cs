@@ -15,18 +15,16 @@ namespace Server
 
         public bool ПередатьЦелоеЧисло(int i)
         {
-            string s = i.ToString();
-            bool r = ПередатьСтроку(s);
-            return r;
+            return ПередатьСтроку(i.ToString());
         }
 
-        public bool ПередатьСтроку(string _А1)
+        public bool ПередатьСтроку(string Строка)
         {
-            if (_А1.IndexOf(System.Environment.NewLine) < 0)
-                _А1 = _А1 + System.Environment.NewLine;
+            if (Строка.IndexOf(System.Environment.NewLine) < 0)
+                Строка = Строка + System.Environment.NewLine;
 
             bool r = false;
-            byte[] d = System.Text.Encoding.Default.GetBytes(_А1);
+            byte[] d = System.Text.Encoding.Default.GetBytes(Строка);
 
             try
             {
@@ -144,10 +142,7 @@ namespace Server
 
         public bool ПередатьПакет(Пакет пакет)
         {
-            bool r=false;
-            byte[] d = пакет.GetBytes();
-            r = this.ПередатьМассивБайт(d);            
-            return r;
+            return this.ПередатьМассивБайт(пакет.GetBytes());
         }
     }
 }

@@ -75,26 +75,26 @@ namespace ServerService
             {
 
             }
-            System.IO.FileStream step2 = null;
+            System.IO.FileStream ВременныйФайл = null;
             try
             {
-                step2 = new System.IO.FileStream(ПолноеИмяВременногоФайла, System.IO.FileMode.Create);
+                ВременныйФайл = new System.IO.FileStream(ПолноеИмяВременногоФайла, System.IO.FileMode.Create);
                 Int32 ЕдиничныйРазмер = 1024;
                 Byte[] data = new Byte[ЕдиничныйРазмер];
-                Boolean ёё = true;
+                Boolean Цикл = true;
                 Int32 СуммаПринятыхБайт = 0;
-                while (ёё && s1.Connected)
+                while (Цикл && s1.Connected)
                 {
                     Int32 ПолученоБайт = ns.Read(data, 0, data.Length);
                     if (ПолученоБайт == 0)
                     {
                         break;
                     }
-                    step2.Write(data, 0, ПолученоБайт);
+                    ВременныйФайл.Write(data, 0, ПолученоБайт);
                     СуммаПринятыхБайт = СуммаПринятыхБайт + ПолученоБайт;
                     if (СуммаПринятыхБайт >= РазмерФайла)
                     {
-                        ёё = false;
+                        Цикл = false;
                     }
                 }
                 Результат = СуммаПринятыхБайт >= РазмерФайла;
@@ -104,8 +104,8 @@ namespace ServerService
             {
                 try
                 {
-                    step2.Flush();
-                    step2.Close();
+                    ВременныйФайл.Flush();
+                    ВременныйФайл.Close();
                 }
                 catch
                 {
@@ -124,10 +124,10 @@ namespace ServerService
             Int32 РазмерДанных = Данные.Length;
             Int32 ЕдиничныйРазмер = 1024;
             Byte[] data = new Byte[ЕдиничныйРазмер];
-            Boolean ёё = true;
+            Boolean Цикл = true;
             Int32 СуммаПринятыхБайт = 0;
             int пустых_получено = 0;
-            while (ёё && s1.Connected)
+            while (Цикл && s1.Connected)
             {
                 int Разница = РазмерДанных - СуммаПринятыхБайт;
                 if (Разница == 0) {
@@ -168,7 +168,7 @@ namespace ServerService
                     }
                     if (СуммаПринятыхБайт >= РазмерДанных)
                     {
-                        ёё = false;
+                        Цикл = false;
                         Результат = true;
                     }
                 }
@@ -191,36 +191,36 @@ namespace ServerService
 
                 // делаем массив байт т.е. получаем флаги(байты) информации о пакете
                 String st = "";
-                int рег = 0;
+                int Позиция = 0;
                 for (int i = 0; i < 32; i++)
                 {
-                    if (РезультатБайты[рег] != 0)
-                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
-                    рег++;
+                    if (РезультатБайты[Позиция] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[Позиция]);
+                    Позиция++;
                 }
                 Результат.ID = st.Trim();
                 st = "";
                 for (int i = 0; i < 47; i++)
                 {
-                    if (РезультатБайты[рег] != 0)
-                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
-                    рег++;
+                    if (РезультатБайты[Позиция] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[Позиция]);
+                    Позиция++;
                 }
                 Результат.Session = st.Trim();
                 st = "";
                 for (int i = 0; i < 1; i++)
                 {
-                    if (РезультатБайты[рег] != 0)
-                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
-                    рег++;
+                    if (РезультатБайты[Позиция] != 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[Позиция]);
+                    Позиция++;
                 }
                 Результат.Упаковано = st.Contains("1");
                 st = "";
                 for (int i = 0; i < 48; i++)
                 {
-                    if (РезультатБайты[рег] > 0)
-                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
-                    рег++;
+                    if (РезультатБайты[Позиция] > 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[Позиция]);
+                    Позиция++;
                 }
                 Результат.IDКоманды = st.Trim();
 
@@ -228,9 +228,9 @@ namespace ServerService
                 st = "";
                 for (int i = 0; i < 32; i++)
                 {
-                    if (РезультатБайты[рег] > 0)
-                        st = st + Convert.ToString((Char)РезультатБайты[рег]);
-                    рег++;
+                    if (РезультатБайты[Позиция] > 0)
+                        st = st + Convert.ToString((Char)РезультатБайты[Позиция]);
+                    Позиция++;
                 }
                 int ПолучаемоеЧисло = 0;
                 try
