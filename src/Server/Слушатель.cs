@@ -14,11 +14,11 @@ namespace Server
         public int Порт = 55000;
 
         private System.Threading.Thread Читатель;
-        private System.Threading.Thread Читатель2;
+        private System.Threading.Thread ЧитательОблака;
         private System.Net.Sockets.TcpListener tcpl;
 
 
-        public void Слушать3()
+        public void Слушать()
         {
             int minw, minio;
             System.Threading.ThreadPool.GetMinThreads(out minw, out minio);
@@ -87,16 +87,16 @@ namespace Server
             this.Порт = Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Quanenix\GARVORO", "Port", 55000));
 
             Устройство.ОбновитьСписокУстройств();
-            mt = new System.Threading.Thread(Слушать3);
+            mt = new System.Threading.Thread(Слушать);
             mt.Start();
 
             Читатель = new System.Threading.Thread(Читать);
             Читатель.Priority = System.Threading.ThreadPriority.Lowest;
             Читатель.Start();
 
-            Читатель2 = new System.Threading.Thread(Читать2);
-            Читатель2.Priority = System.Threading.ThreadPriority.Lowest;
-            Читатель2.Start();
+            ЧитательОблака = new System.Threading.Thread(ЧитатьОблако);
+            ЧитательОблака.Priority = System.Threading.ThreadPriority.Lowest;
+            ЧитательОблака.Start();
         }
 
         internal void Стоп()
@@ -104,12 +104,12 @@ namespace Server
             tcpl.Stop();
             mt.Abort();
             Читатель.Abort();
-            Читатель2.Abort();
+            ЧитательОблака.Abort();
         }
 
         public static void ОстановитьИзакрытьПредыдущуюКоманду(string p)
         {
-            Object a = (Object)Слушатель.списокКоманд[p];
+            Object a = Слушатель.списокКоманд[p];
             if (a == null)
             {
                 return;
@@ -138,7 +138,7 @@ namespace Server
             }
         }
 
-        public void Читать2()
+        public void ЧитатьОблако()
         {
             while (true)
             {
@@ -146,12 +146,12 @@ namespace Server
                 {
                     Cloud.Exchange передатьИзменения = new Cloud.Exchange();
                     
-                    var ПроверятьЗагруженность = true;
-                    var ЗагрузитьТолькоКомандыСервера = false;
+                    var Загрузить = true;
+                    var Выгрузить = false;
                     if (счетчик == 0)
-                        ЗагрузитьТолькоКомандыСервера = true;
+                        Выгрузить = true;
 
-                    передатьИзменения.Start(ЗагрузитьТолькоКомандыСервера, ПроверятьЗагруженность);
+                    передатьИзменения.Start(Выгрузить, Загрузить);
                 }
 
                 System.Threading.Thread.Sleep(5 * 60 * 1000);

@@ -11,7 +11,7 @@ namespace ServerService
         {
 
             private System.ComponentModel.IContainer components = null;
-            Слушатель myS;
+            Слушатель слушатель;
 
 /// <summary> 
 /// Освободить все используемые ресурсы.
@@ -34,16 +34,16 @@ private void InitializeComponent() {
             {
                 // Этот вызов требуется для работы конструктора.
                 InitializeComponent();
-                this.myS = new Слушатель();
+                this.слушатель = new Слушатель();
             }
             
             protected override void OnStart(string[] args)
             {
-                myS.Старт();
+                слушатель.Старт();
             }
 
             protected override void OnStop() {
-                myS.Стоп();
+                слушатель.Стоп();
             }
         }
     }
