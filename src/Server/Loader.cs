@@ -11,7 +11,7 @@ namespace Server
 
         public void Start()
         {
-            string скл8 = @"SELECT [id]
+            string SQLТекст = @"SELECT [id]
                                   ,[Name]
                                   ,[ProgramId]
                                   ,[Code]
@@ -28,14 +28,14 @@ namespace Server
                 подключение.Open();
                 SqlCommand команда = подключение.CreateCommand();
 
-                команда.CommandText = скл8;
-                using (SqlDataReader ирд = команда.ExecuteReader())
+                команда.CommandText = SQLТекст;
+                using (SqlDataReader читатель = команда.ExecuteReader())
                 {
-                    if ((ирд != null) && (!ирд.IsClosed))
+                    if ((читатель != null) && (!читатель.IsClosed))
                     {
-                        while (ирд.Read())
+                        while (читатель.Read())
                         {
-                            КлиентСервер WorkProc = new КлиентСервер(ирд.GetString(0), ирд.GetString(2), ирд.GetString(3), ирд.GetString(6), ирд.GetInt32(7));
+                            КлиентСервер WorkProc = new КлиентСервер(читатель.GetString(0), читатель.GetString(2), читатель.GetString(3), читатель.GetString(6), читатель.GetInt32(7));
                             if (WorkProc.Авторизация())
                             {
                                 if (ПередатьДанные)
@@ -44,7 +44,7 @@ namespace Server
                                     WorkProc.ПолучитьДанные();
                             }
                         }
-                        ирд.Close();
+                        читатель.Close();
                     }
                 }
 

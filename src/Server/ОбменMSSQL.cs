@@ -100,7 +100,7 @@ namespace Server
         /// <returns>Информация по обновлениям</returns>
         internal static string ПолучитьИнформациюПоОбновлениюДанных(string DeviceID, string[] Команды)
         {
-            string ргет = "";
+            string Результат = "";
 
             using (SqlConnection подключение = new SqlConnection(Настройки.СтрокаПодключения))
             {
@@ -108,7 +108,7 @@ namespace Server
                 SqlCommand команда = подключение.CreateCommand();
 
                 string Значения = "";
-                string скл8 =
+                string SQLТекст =
                     @"
                         SELECT 
                            UD.[Distributor]
@@ -120,28 +120,28 @@ namespace Server
                 команда.Parameters.Clear();
                 команда.Parameters.Add(new SqlParameter("dataTable", Команды[0]));
 
-                команда.CommandText = скл8;
-                using (SqlDataReader ирд = команда.ExecuteReader())
+                команда.CommandText = SQLТекст;
+                using (SqlDataReader читатель = команда.ExecuteReader())
                 {
-                    if ((ирд != null) && (!ирд.IsClosed))
+                    if ((читатель != null) && (!читатель.IsClosed))
                     {
-                        while (ирд.Read())
+                        while (читатель.Read())
                         {
-                            Значения += Convert.ToString(ирд.GetValue(0)) + ";";
-                            DateTime dt = ирд.GetDateTime(1);
+                            Значения += Convert.ToString(читатель.GetValue(0)) + ";";
+                            DateTime dt = читатель.GetDateTime(1);
                             string дата = dt.ToString("yyyy'/'MM'/'dd HH':'mm':'ss");
                             Значения += дата + ";";
                             Значения += Environment.NewLine;
                         }
-                        ирд.Close();
+                        читатель.Close();
                     }
                 }
-                ргет = Значения;
+                Результат = Значения;
 
                 подключение.Close();
             }
 
-            return ргет;
+            return Результат;
         }
     }
 }

@@ -88,7 +88,7 @@ namespace Server.Данные {
 
         private void ПометитьОтсутствующие(SqlCommand Команда) {
 
-            String временя = @"
+            String SQLТекст = @"
             update cl set
                 Deleted = 1, Updated = GetDate()
             From clients cl
@@ -96,7 +96,7 @@ namespace Server.Данные {
             where cl2.id  is null AND cl.Distributor = @Distributor
             ";
 
-            Команда.CommandText = временя;
+            Команда.CommandText = SQLТекст;
             Команда.CommandType = System.Data.CommandType.Text;
             Команда.Parameters.Clear();
             Команда.Parameters.Add(new SqlParameter("Distributor", this.DistributorID));

@@ -135,7 +135,7 @@ namespace Server.Данные
         {
             string Тип = "1";
             
-            string скл1 = @"INSERT INTO [exchange]
+            string SQLТекст = @"INSERT INTO [exchange]
                                            ([_id]
                                            ,[Updated]
                                            ,[DeviceID]
@@ -159,7 +159,7 @@ namespace Server.Данные
                                     inner Join [OrderCap] OC ON OC.id = t1.OwnerId AND OC.DeviceID = @DeviceID AND OC.DateOfOrder > @ДатаНачала
                                 Where t2.updated is null";
 
-            команда.CommandText = скл1;
+            команда.CommandText = SQLТекст;
             команда.Parameters.Clear();
             команда.Parameters.Add(new SqlParameter("DeviceID", DeviceID));
             команда.Parameters.Add(new SqlParameter("dataTable", НаименованиеТаблицы));
@@ -168,7 +168,7 @@ namespace Server.Данные
             команда.ExecuteNonQuery();
 
 
-            скл1 = @"
+            SQLТекст = @"
                                     Update t2
 	                                    Set [Sent] = 0, UpdatedOld = t2.Updated, Type = (Case When t1.Deleted = 1 Then '*' else '2' end)
                                     From exchange t2
@@ -181,7 +181,7 @@ namespace Server.Данные
 	                                    AND
 	                                    ((t2.updated < t1.updated) OR (@ПолнаяСинхронизация = 1))";
 
-            команда.CommandText = скл1;
+            команда.CommandText = SQLТекст;
             команда.Parameters.Clear();
             команда.Parameters.Add(new SqlParameter("DeviceID", DeviceID));
             команда.Parameters.Add(new SqlParameter("dataTable", НаименованиеТаблицы));
@@ -197,7 +197,7 @@ namespace Server.Данные
 
             
             
-            скл1 = @"
+            SQLТекст = @"
                                     Update t2
 	                                    Set Updated = GETDATE()
                                     From exchange t2
@@ -206,7 +206,7 @@ namespace Server.Данные
 	                                    t2.DeviceID = @DeviceID
                                     ";
 
-            команда.CommandText = скл1;
+            команда.CommandText = SQLТекст;
             команда.ExecuteNonQuery();
 
 
@@ -221,7 +221,7 @@ namespace Server.Данные
             {
                 подключение.Open();
                 SqlCommand команда = подключение.CreateCommand();
-                string скл1 =
+                string SQLТекст =
                                     @"
                                     SELECT 
                 	                       t1.[id]
@@ -242,7 +242,7 @@ namespace Server.Данные
                 команда.Parameters.Clear();
                 команда.Parameters.Add(new SqlParameter("Distributor", ws_id));
 
-                команда.CommandText = скл1;
+                команда.CommandText = SQLТекст;
                 using (SqlDataReader rdr = команда.ExecuteReader())
                 {
                     if ((rdr != null) && (!rdr.IsClosed))
@@ -289,7 +289,7 @@ namespace Server.Данные
                 if ((!ТолькоИзменения) && (НомерПакета == 1))
                     Значения += "*;*" + Environment.NewLine;
 
-                string скл1 =
+                string SQLТекст =
                     @"
                     SELECT 
 	                     t2.[Type]
@@ -309,14 +309,14 @@ namespace Server.Данные
                      where t2.Sent = 0 and t2.dataTable = @dataTable and t2.DeviceID = @DeviceID ";
 
                 if (!ТолькоИзменения)
-                    скл1 += " AND t1.Deleted = 0";
+                    SQLТекст += " AND t1.Deleted = 0";
 
                 команда.Parameters.Clear();
                 команда.Parameters.Add(new SqlParameter("dataTable", НаименованиеТаблицы));
                 команда.Parameters.Add(new SqlParameter("DeviceID", DeviceID));
                 команда.Parameters.Add(new SqlParameter("ДатаНачала", DateTime.Now.AddDays(-30)));
 
-                команда.CommandText = скл1;
+                команда.CommandText = SQLТекст;
                 using (SqlDataReader ирд = команда.ExecuteReader())
                 {
                     if ((ирд != null) && (!ирд.IsClosed))
