@@ -35,7 +35,7 @@ namespace Server
             data = new byte[b.Length - 48];
             for (int i = 0; i < (b.Length - 48); i++)
             {
-                data[i] = (Byte)b[i + 48];
+                data[i] = b[i + 48];
             }
         }
 
@@ -124,15 +124,15 @@ namespace Server
         private bool СохранитьДокументыВMSSQL(Server.XML.Orders O1)
         {
             bool Результат = true;
-            bool Реузультат2 = true;
+            bool РезультатПКО = true;
             Server.XML.XMLOrder[] Заказы = O1.OrdersList;
             if (Заказы != null)
                 Результат = ОбработатьЗаказы(Заказы);
             Server.XML.XMLOrderOfMoney[] ПКО = O1.OrdersOfMoney;
             if (ПКО != null)
-                Реузультат2 = ОбработатьПКО(ПКО);
+                РезультатПКО = ОбработатьПКО(ПКО);
             if (Результат)
-                return Реузультат2;
+                return РезультатПКО;
             else
                 return false;
         }
@@ -265,19 +265,19 @@ namespace Server
                         Команда.CommandText = "[Update_OrderString]";
                         if (Строки != null)
                         {
-                            foreach (Server.XML.OrderString Qt in Строки)
+                            foreach (Server.XML.OrderString Строка in Строки)
                             {
                                 Команда.Parameters.Clear();
-                                Команда.Parameters.Add(new SqlParameter("id", Qt.ID));
+                                Команда.Parameters.Add(new SqlParameter("id", Строка.ID));
                                 Команда.Parameters.Add(new SqlParameter("OwnerId", Документ.ID));
-                                Команда.Parameters.Add(new SqlParameter("Distributor", Qt.Distributor));
-                                Команда.Parameters.Add(new SqlParameter("Barcode", Qt.Barcode));
-                                Команда.Parameters.Add(new SqlParameter("Item", Qt.Item));
-                                Команда.Parameters.Add(new SqlParameter("Cost", Double.Parse(Qt.Cost)));
-                                Команда.Parameters.Add(new SqlParameter("Quantity", Double.Parse(Qt.Quantity)));
-                                Команда.Parameters.Add(new SqlParameter("Amount", Double.Parse(Qt.Amount)));
-                                Команда.Parameters.Add(new SqlParameter("Discount", Double.Parse(Qt.Discount)));
-                                Команда.Parameters.Add(new SqlParameter("Total", Double.Parse(Qt.Total)));
+                                Команда.Parameters.Add(new SqlParameter("Distributor", Строка.Distributor));
+                                Команда.Parameters.Add(new SqlParameter("Barcode", Строка.Barcode));
+                                Команда.Parameters.Add(new SqlParameter("Item", Строка.Item));
+                                Команда.Parameters.Add(new SqlParameter("Cost", Double.Parse(Строка.Cost)));
+                                Команда.Parameters.Add(new SqlParameter("Quantity", Double.Parse(Строка.Quantity)));
+                                Команда.Parameters.Add(new SqlParameter("Amount", Double.Parse(Строка.Amount)));
+                                Команда.Parameters.Add(new SqlParameter("Discount", Double.Parse(Строка.Discount)));
+                                Команда.Parameters.Add(new SqlParameter("Total", Double.Parse(Строка.Total)));
                                 Команда.ExecuteNonQuery();
                             }
                         }
@@ -380,10 +380,10 @@ namespace Server
                 sClient.Credentials = new NetworkCredential(SMTPUser, SMTPPassword);
                 MailMessage m = new MailMessage();
                 m.From = new MailAddress(SMTPFrom);
-                string[] Р = SMTPRecipient.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-                foreach (string ач in Р)
+                string[] Получатели = SMTPRecipient.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                foreach (string Получатель in Получатели)
                 {
-                    m.To.Add(new MailAddress(ач.Trim()));
+                    m.To.Add(new MailAddress(Получатель.Trim()));
                 }
                 m.Subject = "Order";
                 m.Body = "Order in the attachment";

@@ -73,14 +73,14 @@ namespace Server
 
         public void ПолучитьДанные()
         {
-            Thread снвать = new Thread(_ПолучитьДанные);
-            снвать.Start();
+            Thread поток = new Thread(_ПолучитьДанные);
+            поток.Start();
         }
 
         public void ПередатьДанные(string Параметр)
         {
-            Thread снвать = new Thread(_ПередатьДанные);
-            снвать.Start(Параметр);
+            Thread поток = new Thread(_ПередатьДанные);
+            поток.Start(Параметр);
         }
 
         public void _ПередатьДанные(object Par)
@@ -251,17 +251,17 @@ namespace Server
             соединение.ПакетЗапроса.Session = SessionID;
             соединение.ПакетЗапроса.IDКоманды = Guid.NewGuid().ToString();
             соединение.ПакетЗапроса.data = new byte[48 + Документ.Length];
-            System.Text.Encoding кодтер = System.Text.Encoding.Default;
-            byte[] ID048 = кодтер.GetBytes(ID);
-            for (int r = 0; r < ID048.Length; r++)
+            System.Text.Encoding encoding = System.Text.Encoding.Default;
+            byte[] БайтыID = encoding.GetBytes(ID);
+            for (int r = 0; r < БайтыID.Length; r++)
             {
-                соединение.ПакетЗапроса.data[r] = ID048[r];
+                соединение.ПакетЗапроса.data[r] = БайтыID[r];
             }
-            int Счетчк = 48;
+            int Счетчик = 48;
             for (int r = 0; r < Документ.Length; r++)
             {
-                соединение.ПакетЗапроса.data[Счетчк] = Документ[r];
-                Счетчк++;
+                соединение.ПакетЗапроса.data[Счетчик] = Документ[r];
+                Счетчик++;
             }
             if (соединение.ВыполнитьКоманду())
             {

@@ -78,14 +78,14 @@ namespace Server
 
         public void ПолучитьДанные()
         {
-            System.Threading.Thread notakeCall = new System.Threading.Thread(_ПолучитьДанные);
-            notakeCall.Start();
+            System.Threading.Thread поток = new System.Threading.Thread(_ПолучитьДанные);
+            поток.Start();
         }
 
         public void ПередатьДанные(String Параметр)
         {
-            System.Threading.Thread notakePass = new System.Threading.Thread(_ПередатьДанные);
-            notakePass.Start(Параметр);
+            System.Threading.Thread поток = new System.Threading.Thread(_ПередатьДанные);
+            поток.Start(Параметр);
         }
 
         public void _ПередатьДанные(Object Par)

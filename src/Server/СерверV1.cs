@@ -103,18 +103,18 @@ namespace Server
                     int chunkSize = 512;
                     int numberOfSize = (размер - (размер % chunkSize)) / chunkSize;
                     byte[] confirm = new Byte[chunkSize];
-                    int ccc = 0;
+                    int Передано = 0;
                     for (int i = 0; i < numberOfSize; i++)
                     {
                         if (Файл.Read(confirm, 0, chunkSize) > -1)
                         {
                             ns.Write(confirm, 0, chunkSize);
-                            ccc += +chunkSize;
+                            Передано += +chunkSize;
                         }
                     }
-                    if (ccc < размер)
+                    if (Передано < размер)
                     {
-                        chunkSize = размер - ccc;
+                        chunkSize = размер - Передано;
                         confirm = new Byte[chunkSize];
                         Файл.Read(confirm, 0, chunkSize);
                         ns.Write(confirm, 0, chunkSize);
