@@ -36,9 +36,7 @@ namespace Server.Cloud
         {
             byte[] toEncodeAsBytes
                   = System.Text.Encoding.Default.GetBytes(toEncode);
-            string returnValue
-                  = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         public void StartDownload()
@@ -97,15 +95,13 @@ namespace Server.Cloud
 
         public string converttoUTF8(string data)
         {
-            string text = data;
             System.Text.Encoding srcEnc = System.Text.Encoding.GetEncoding("windows-1251");
             System.Text.Encoding dstEnc = System.Text.Encoding.UTF8;
             
-            byte[] buffer = srcEnc.GetBytes(text);
+            byte[] buffer = srcEnc.GetBytes(data);
             byte[] buffer2 = System.Text.Encoding.Convert(srcEnc, dstEnc, buffer);
             
-            string s2 = dstEnc.GetString(buffer2);
-            return s2;
+            return dstEnc.GetString(buffer2);
         }
     }
 }

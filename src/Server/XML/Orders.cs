@@ -17,14 +17,14 @@ namespace Server.XML
         public static Orders Загрузить(Byte[] Данные)
         {
             XmlSerializer SerializerObj = new XmlSerializer(typeof(Orders));
-            Stream step = new MemoryStream(Данные);
-            return (Orders)SerializerObj.Deserialize(step);
+            Stream поток = new MemoryStream(Данные);
+            return (Orders)SerializerObj.Deserialize(поток);
         }
         public byte[] ПолучитьМассивБайт()
         {
-            XmlSerializer OS = new XmlSerializer(typeof(Orders));
+            XmlSerializer SerializerObj = new XmlSerializer(typeof(Orders));
             MemoryStream st = new MemoryStream();
-            OS.Serialize(st, this);
+            SerializerObj.Serialize(st, this);
             return st.ToArray();
         }
     }    

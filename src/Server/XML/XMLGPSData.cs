@@ -15,8 +15,8 @@ namespace Server.XML
         public static XMLGPSData Загрузить(Byte[] Данные)
         {
             XmlSerializer SerializerObj = new XmlSerializer(typeof(XMLGPSData));
-            Stream step = new MemoryStream(Данные);
-            return (XMLGPSData)SerializerObj.Deserialize(step);
+            Stream поток = new MemoryStream(Данные);
+            return (XMLGPSData)SerializerObj.Deserialize(поток);
         }        
     }
     [Serializable]

@@ -48,7 +48,7 @@ namespace org.quanenix.objects {
         public static List<order> getOrdersFromJSON(string s) {
             List<order> l = new List<order>();
             JObject d = JObject.Parse(s);
-            if (d["data"] != null && d["data"]!=null) {
+            if (d["data"] != null) {
                 JObject[] ords = JsonConvert.DeserializeObject<JObject[]>(d["data"].ToString());
                 foreach (JObject ord in ords) {
                     order or = new order();
