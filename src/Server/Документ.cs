@@ -293,12 +293,12 @@ namespace Server
 
         }
 
-        private bool СохранитьДанныеGPSВSQL(Server.XML.XMLGPSData GD)
+        private bool СохранитьДанныеGPSВSQL(Server.XML.XMLGPSData ДанныеGPS)
         {
             bool Результат = false;
 
-            Server.XML.XMLGpsString[] Q = GD.rows;
-            if (Q != null)
+            Server.XML.XMLGpsString[] Строки = ДанныеGPS.rows;
+            if (Строки != null)
             {
                 using (SqlConnection Подключение = new SqlConnection(Настройки.СтрокаПодключения))
                 {
@@ -328,11 +328,11 @@ namespace Server
                            ,@Provider
                            ,@Time)
                 ";
-                    foreach (Server.XML.XMLGpsString s in Q)
+                    foreach (Server.XML.XMLGpsString s in Строки)
                     {
                         Команда.Parameters.Clear();
                         Команда.Parameters.Add(new SqlParameter("id", Guid.NewGuid().ToString()));
-                        Команда.Parameters.Add(new SqlParameter("Serial", GD.Serial));
+                        Команда.Parameters.Add(new SqlParameter("Serial", ДанныеGPS.Serial));
                         Команда.Parameters.Add(new SqlParameter("Latitude", double.Parse(s.Latitude)));
                         Команда.Parameters.Add(new SqlParameter("Longitude", double.Parse(s.Longitude)));
                         Команда.Parameters.Add(new SqlParameter("Accuracy", double.Parse(s.Accuracy)));

@@ -20,10 +20,10 @@ namespace Server
 		public static bool ОтправлятьЗаказыНаЭлектронку = false;
 		public static int ТипСинхронизации = ТипыСинхронизации.Папки;
 		public static string СтрокаПодключения = "";
-		public static object o1 = new object();
+		public static object Блокировка = new object();
 		public static void ОбновитьНастройки()
 		{
-			 lock (o1) {
+			 lock (Блокировка) {
 				ТипСинхронизации = (int)Microsoft.Win32.Registry.GetValue(RegMainPath, "TypeSync", 1);
 				КаталогЗаказов = (string)Microsoft.Win32.Registry.GetValue(RegMainPath, "FolderForOrders", "C:\\");
 				КаталогДанных = (string)Microsoft.Win32.Registry.GetValue(RegMainPath, "FolderForData", "C:\\");
