@@ -356,9 +356,7 @@ namespace Server
 
         public string ПолучитьДанныеВВидеСтроки()
         {
-            Encoding e = Encoding.UTF8;
-            string str = e.GetString(data);
-            return str;
+            return Encoding.UTF8.GetString(data);
         }
         public void ОтправитьПисьмо(Stream s)
         {

@@ -416,8 +416,7 @@ namespace Server
                     РезультатВыполнения РезультатПодтверждения = new РезультатВыполнения();
 
                     РезультатПодтверждения.РезультатСтрока = "";
-                    string path = "";
-                    path += FileName;
+                    string path = FileName;
                     string Base_dir = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial);
                     path = System.IO.Path.Combine(Base_dir, path);
 

@@ -169,11 +169,9 @@ namespace Server
             line = line.Trim();
             if (line.Length < 1)
                 return;
-            var q1 = line.Substring(0, 1);
-            if (q1 == "#")
+            if (line.Substring(0, 1) == "#")
                 return;
-            var line1 = line;
-            var Mass = line1.Split(';');
+            var Mass = line.Split(';');
             if (Mass.Length < 6)
                 return;
             var ключ = Mass[0].Trim() + Разделитель + Mass[1].Trim();
