@@ -416,9 +416,8 @@ namespace Server
                     РезультатВыполнения РезультатПодтверждения = new РезультатВыполнения();
 
                     РезультатПодтверждения.РезультатСтрока = "";
-                    string path = FileName;
                     string Base_dir = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), ТипУстройства.Serial);
-                    path = System.IO.Path.Combine(Base_dir, path);
+                    string path = System.IO.Path.Combine(Base_dir, FileName);
 
                     if (Настройки.УдалятьФайлыПослеУспешнойСинхронизации)
                     {
@@ -527,7 +526,8 @@ namespace Server
                     }
                     else
                     {
-                        string shared_path = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "ALL", FileName + ".txt");
+                        string shared_dir = System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "ALL");
+                        string shared_path = System.IO.Path.Combine(shared_dir, FileName + ".txt");
 
                         FileName = System.IO.Path.Combine(Base_dir, FileName);
                         if (!System.IO.File.Exists(FileName))
@@ -545,7 +545,7 @@ namespace Server
                             FileName = shared_path;
                         }
 
-                        if (System.IO.File.Exists(FileName) && (Документ.ВнутриКаталога(Base_dir, FileName) || Документ.ВнутриКаталога(System.IO.Path.Combine(Настройки.КаталогДанных.Trim(), "ALL"), FileName))) Ответ.ID = "OK";
+                        if (System.IO.File.Exists(FileName) && (Документ.ВнутриКаталога(Base_dir, FileName) || Документ.ВнутриКаталога(shared_dir, FileName))) Ответ.ID = "OK";
                         else
                         {
                             Ответ.ID = "ERROR";
