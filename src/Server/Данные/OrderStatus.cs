@@ -29,7 +29,7 @@ namespace Server.Данные {
                 {
                     String _стр = сСтрока.Replace("\r", "");
                     if (_стр != "" && _стр.Substring(0, 1) != "#") {
-                        if (_стр.Trim().Substring(0, 3) == "*;*") {
+                        if (_стр.Trim().StartsWith("*;*")) {
                             ЕстьФлагОчистки = true;
                         } else {
                             ОбработатьСтроку(_стр, команда);

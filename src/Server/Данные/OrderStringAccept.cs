@@ -44,7 +44,7 @@ namespace Server.Данные
                     if ((стр == "") || (стр.Substring(0, 1) == "#"))
                         continue;
 
-                    if (стр.Trim().Substring(0, 3) == "*;*")
+                    if (стр.Trim().StartsWith("*;*"))
                         ЕстьФлагОчистки = true;
                     else
                         ОбработатьСтроку(стр, Команда);

@@ -49,7 +49,7 @@ namespace Server.Данные
                     string tmpStr = item.Replace("\r", "");
                     if (tmpStr == "") continue;
                     if (tmpStr.Substring(0, 1) == "#") continue;
-                    if (tmpStr.Trim().Substring(0, 3) == "*;*") { ЕстьФлагОчистки = true; }
+                    if (tmpStr.Trim().StartsWith("*;*")) { ЕстьФлагОчистки = true; }
                     else
                         ОбработатьСтроку(tmpStr, Команда);
                 }

@@ -44,7 +44,7 @@ namespace Server.Данные
 
                     if (d1 == "") continue;
                     if (d1.Substring(0, 1) == "#") continue;
-                    if (d1.Trim().Substring(0, 3) == "*;*")
+                    if (d1.Trim().StartsWith("*;*"))
                     {
                         this.ЕстьФлагОчистки = true;
                         continue;

@@ -47,7 +47,7 @@ namespace Server.Данные
                     }
                     else
                     {
-                        if (Строка_.Trim().Substring(0, 3) == "*;*")
+                        if (Строка_.Trim().StartsWith("*;*"))
                         {
                             ЕстьФлагОчистки = true;
                         }

@@ -45,7 +45,7 @@ namespace Server.Данные
                         continue;
 
                     //  Признак очистки
-                    if (ТСтрока.Trim().Substring(0, 3) == "*;*")
+                    if (ТСтрока.Trim().StartsWith("*;*"))
                     {
                         ЕстьФлагОчистки = true;
                     }

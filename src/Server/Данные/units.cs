@@ -40,7 +40,7 @@ namespace Server.Данные
                     string s1 = s.Replace("\r", "");
                     if (s1 == "") continue;
                     if (s1.Substring(0, 1) == "#") continue;
-                    if (s1.Trim().Substring(0, 3) == "*;*")
+                    if (s1.Trim().StartsWith("*;*"))
                     {
                         //Отметка о полной выгрузке
                         ЕстьФлагОчистки = true;
