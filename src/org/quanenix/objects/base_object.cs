@@ -29,9 +29,9 @@ namespace org.quanenix.objects {
             List<base_object> l = new List<base_object>();
             JObject d = JObject.Parse(s);
 
-            order[] ord_arr = JsonConvert.DeserializeObject<order[]>(d["data"].ToString());
-            foreach(order ord in ord_arr) {
-                l.Add(ord);
+            base_object[] obj_arr = (base_object[])JsonConvert.DeserializeObject(d["data"].ToString(), this.GetType().MakeArrayType());
+            foreach(base_object obj in obj_arr) {
+                l.Add(obj);
             }
             return l;
         }
