@@ -385,6 +385,7 @@ namespace Server
                 }
                 m.Subject = "Order";
                 m.Body = "Order in the attachment";
+                using (sClient)
                 {
                     Attachment attachment = new Attachment(s, "Order.xml");
                     m.Attachments.Add(attachment);

@@ -53,23 +53,24 @@ namespace Server
 
             int РазмерПакета = 1024;
 
-            System.IO.FileStream fs = new System.IO.FileStream(ИмяФайла, System.IO.FileMode.Open);
-
             byte[] d = new byte[РазмерПакета];
 
             long ПереданоБайт = 0;
-            while (ПереданоБайт < ВсегоБайт && this.s1.Connected)
+            using (System.IO.FileStream fs = new System.IO.FileStream(ИмяФайла, System.IO.FileMode.Open))
             {
-                int прочитано = fs.Read(d, 0, РазмерПакета);
-
-                if (прочитано > -1)
+                while (ПереданоБайт < ВсегоБайт && this.s1.Connected)
                 {
-                    ПереданоБайт = ПереданоБайт + прочитано;
-                    this.ns.Write(d, 0, прочитано);
-                }
-            }
+                    int прочитано = fs.Read(d, 0, РазмерПакета);
 
-            fs.Close();
+                    if (прочитано > -1)
+                    {
+                        ПереданоБайт = ПереданоБайт + прочитано;
+                        this.ns.Write(d, 0, прочитано);
+                    }
+                }
+
+                fs.Close();
+            }
             this.ns.Flush();
 
 

@@ -23,25 +23,29 @@ namespace Server
             {
                 //Обработка документов.
                 var guid = Каталог_для_заказов.Trim() + @"\_" + System.Guid.NewGuid().ToString() + ".xml";
-                var writer = new System.IO.FileStream(guid, System.IO.FileMode.CreateNew);
-                while ((ii = ns.ReadByte()) > -1)
+                using (var writer = new System.IO.FileStream(guid, System.IO.FileMode.CreateNew))
                 {
-                    writer.WriteByte((byte)ii);
+                    while ((ii = ns.ReadByte()) > -1)
+                    {
+                        writer.WriteByte((byte)ii);
+                    }
+                    writer.Flush();
+                    writer.Close();
                 }
-                writer.Flush();
-                writer.Close();
             }
             else if (code == 4)
             {
                 //Обработка данных по авторизации.
                 var guid = Каталог_для_авторизаций.Trim() + @"\_" + System.Guid.NewGuid().ToString() + ".xml";
-                var writer = new System.IO.FileStream(guid, System.IO.FileMode.CreateNew);
-                while ((ii = ns.ReadByte()) > -1)
+                using (var writer = new System.IO.FileStream(guid, System.IO.FileMode.CreateNew))
                 {
-                    writer.WriteByte((byte)ii);
+                    while ((ii = ns.ReadByte()) > -1)
+                    {
+                        writer.WriteByte((byte)ii);
+                    }
+                    writer.Flush();
+                    writer.Close();
                 }
-                writer.Flush();
-                writer.Close();
             }
             else if (code == 2)
             {
@@ -99,28 +103,30 @@ namespace Server
                         ns.WriteByte((byte)размер22[i]);
                     }
                     ns.Flush();
-                    var Файл = new System.IO.FileStream(имяФайла, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
-                    int chunkSize = 512;
-                    int numberOfSize = (размер - (размер % chunkSize)) / chunkSize;
-                    byte[] confirm = new Byte[chunkSize];
-                    int Передано = 0;
-                    for (int i = 0; i < numberOfSize; i++)
+                    using (var Файл = new System.IO.FileStream(имяФайла, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                     {
-                        if (Файл.Read(confirm, 0, chunkSize) > -1)
+                        int chunkSize = 512;
+                        int numberOfSize = (размер - (размер % chunkSize)) / chunkSize;
+                        byte[] confirm = new Byte[chunkSize];
+                        int Передано = 0;
+                        for (int i = 0; i < numberOfSize; i++)
                         {
-                            ns.Write(confirm, 0, chunkSize);
-                            Передано += +chunkSize;
+                            if (Файл.Read(confirm, 0, chunkSize) > -1)
+                            {
+                                ns.Write(confirm, 0, chunkSize);
+                                Передано += +chunkSize;
+                            }
                         }
+                        if (Передано < размер)
+                        {
+                            chunkSize = размер - Передано;
+                            confirm = new Byte[chunkSize];
+                            Файл.Read(confirm, 0, chunkSize);
+                            ns.Write(confirm, 0, chunkSize);
+                        }
+                        Файл.Flush();
+                        Файл.Close();
                     }
-                    if (Передано < размер)
-                    {
-                        chunkSize = размер - Передано;
-                        confirm = new Byte[chunkSize];
-                        Файл.Read(confirm, 0, chunkSize);
-                        ns.Write(confirm, 0, chunkSize);
-                    }
-                    Файл.Flush();
-                    Файл.Close();
                 }
                 else
                 {

@@ -32,8 +32,9 @@ namespace Server
 
 		public void ОтправитьВсем(Пакет пакет)
 		{
-			if (fonНовыйПакет != null) {
-				fonНовыйПакет(пакет);
+			dОтправитьПакет onНовыйПакетEvent = fonНовыйПакет;
+			if (onНовыйПакетEvent != null) {
+				onНовыйПакетEvent(пакет);
 			}
 		}
 	}

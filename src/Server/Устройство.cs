@@ -259,8 +259,9 @@ namespace Server
                             читатель.Close();
                         }
                     }
-                    catch
+                    catch (Exception exp)
                     {
+                        LOG.NEW(1, "", "", "Server", "Обновить список устройств", true, false, exp.Message, "");
                     }
                 }
                 else if (Настройки.ТипСинхронизации == ТипыСинхронизации.Web1C)
@@ -275,8 +276,9 @@ namespace Server
                             ОбработатьСтроку(Строчка);
                         }
                     }
-                    catch
+                    catch (Exception exp)
                     {
+                        LOG.NEW(1, "", "", "Server", "Обновить список устройств", true, false, exp.Message, "");
                     }
                 }
                 else if (Настройки.ТипСинхронизации == ТипыСинхронизации.MSSQL)
@@ -330,6 +332,7 @@ namespace Server
             }
             catch (Exception exp)
             {
+                LOG.NEW(1, "", "", "Server", "Обновить список устройств", true, false, exp.Message, "");
             }
         }
 
@@ -371,8 +374,9 @@ namespace Server
                 {
                     Общий.Web1C.SetDevice(this.Soft, this.Serial);
                 }
-                catch
+                catch (Exception exp)
                 {
+                    LOG.NEW(1, this.ID, this.Serial, this.Soft, "Добавить устройство", true, false, exp.Message, "");
                 }
             }
             else if (Настройки.ТипСинхронизации == ТипыСинхронизации.MSSQL)

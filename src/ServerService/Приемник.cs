@@ -42,6 +42,7 @@ namespace ServerService
                         ПрочитаноРезультат = ns.Read(data, 0, data.Length);
                         if (ПрочитаноРезультат == 0)
                         {
+                            Строка = "";
                             break;
                         }
                         Байты.Write(data, 0, ПрочитаноРезультат);
@@ -55,6 +56,7 @@ namespace ServerService
                 }
                 catch
                 {
+                    Строка = "";
                 }
             }
             return Строка;
@@ -85,7 +87,7 @@ namespace ServerService
                 Int32 СуммаПринятыхБайт = 0;
                 while (Цикл && s1.Connected)
                 {
-                    Int32 ПолученоБайт = ns.Read(data, 0, data.Length);
+                    Int32 ПолученоБайт = ns.Read(data, 0, Math.Min(data.Length, РазмерФайла - СуммаПринятыхБайт));
                     if (ПолученоБайт == 0)
                     {
                         break;
@@ -114,6 +116,10 @@ namespace ServerService
             }
             if (Результат)
             {
+                if (System.IO.File.Exists(ПолноеИмяИтогового))
+                {
+                    System.IO.File.Delete(ПолноеИмяИтогового);
+                }
                 System.IO.File.Move(ПолноеИмяВременногоФайла, ПолноеИмяИтогового);
             }
             return Результат;
